@@ -272,7 +272,7 @@ public static class PuckActorHooks
                     bool down = instruction.Calls(AccessTools.PropertyGetter(typeof(Vector3), nameof(Vector3.down)));
                     instruction.opcode = System.Reflection.Emit.OpCodes.Ldarg_0; instruction.operand = null; yield return instruction;
                     yield return new HarmonyLib.CodeInstruction(System.Reflection.Emit.OpCodes.Call, AccessTools.Method(typeof(PuckActorHooks), nameof(Up)));
-                    if (down) yield return new HarmonyLib.CodeInstruction(System.Reflection.Emit.OpCodes.Call, AccessTools.Method(typeof(Vector3), nameof(Vector3.op_UnaryNegation)));
+                    if (down) yield return new HarmonyLib.CodeInstruction(System.Reflection.Emit.OpCodes.Call, AccessTools.Method(typeof(Vector3), "op_UnaryNegation"));
                     continue;
                 }
                 if (instruction.Calls(AccessTools.PropertySetter(typeof(Transform), nameof(Transform.eulerAngles))))
