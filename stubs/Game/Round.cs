@@ -104,6 +104,7 @@ public class StartOfRound : MonoBehaviour
             if (scene.IsValid() && scene.isLoaded) SceneManager.UnloadSceneAsync(scene);
         }
         loadedLevelScene = null;
+        SceneManager.SetActiveScene(gameObject.scene);
         foreach (var player in allPlayerScripts)
         {
             if (player == null) continue;
