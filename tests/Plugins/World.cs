@@ -30,7 +30,9 @@ public sealed class World : ILogListener
     public void LogEvent(object sender, LogEventArgs e) { lock (Lines) Lines.Add(e.ToString()); }
     public void Dispose() { }
 
-    public static bool Logged(string text) { lock (Lines) return Lines.Any(l => l.Contains(text)); }
+    public static bool Logged(string text) => CountSince(0, text) > 0;
+    public static int Mark() { lock (Lines) return Lines.Count; }
+    public static int CountSince(int mark, string text) { lock (Lines) return Lines.Skip(mark).Count(l => l.Contains(text)); }
 
     // Runs the example host in its own folder and process; returns what it printed.
     public static (int code, string output) RunHost(string folder, params string[] args)
