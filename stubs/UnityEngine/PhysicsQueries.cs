@@ -304,11 +304,13 @@ namespace UnityEngine
             if (Mathf.Abs(det) < 1e-12f) return -1f;
             float inv = 1f / det;
             Vector3 tv = -v0;
+            // A small tolerance keeps a ray through an edge shared by two faces from missing both.
+            const float e = 1e-5f;
             float u = Vector3.Dot(tv, pv) * inv;
-            if (u < 0f || u > 1f) return -1f;
+            if (u < -e || u > 1f + e) return -1f;
             Vector3 qv = Vector3.Cross(tv, e1);
             float v = Vector3.Dot(d, qv) * inv;
-            if (v < 0f || u + v > 1f) return -1f;
+            if (v < -e || u + v > 1f + e) return -1f;
             float t = Vector3.Dot(e2, qv) * inv;
             if (t < 0f || t > max) return -1f;
             bary = new Vector3(1f - u - v, u, v);
