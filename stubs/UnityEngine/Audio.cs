@@ -34,15 +34,16 @@ public class AudioSource : Behaviour
     public AudioMixerGroup outputAudioMixerGroup { get; set; }
     public float time { get; set; }
     public bool isPlaying { get; private set; }
-    // Stand-in only: the last clip given to PlayOneShot and how many one-shots were played.
+    // Stand-in only: the last clip given to PlayOneShot, its volume scale, and how many one-shots were played.
     public AudioClip LastOneShot;
+    public float LastOneShotVolume;
     public int OneShots;
     void OnEnable() { if (playOnAwake && clip != null) Play(); }
     void OnDisable() => isPlaying = false;
     public void Play() { isPlaying = clip != null && isActiveAndEnabled; time = 0; }
     public void Stop() { isPlaying = false; time = 0; }
     public void Pause() => isPlaying = false;
-    public void PlayOneShot(AudioClip clip, float volumeScale = 1f) { if (clip == null) return; LastOneShot = clip; OneShots++; }
+    public void PlayOneShot(AudioClip clip, float volumeScale = 1f) { if (clip == null) return; LastOneShot = clip; LastOneShotVolume = volumeScale; OneShots++; }
     // Like Unity: a temporary "One shot audio" object that is destroyed after the clip.
     public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume = 1f)
     {
