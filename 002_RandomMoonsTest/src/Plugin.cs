@@ -193,7 +193,7 @@ internal sealed class Plugin
     {
         if (!IsRouteNode(node)) return;
         node.itemCost = 0;
-        if (!string.IsNullOrEmpty(node.displayText)) node.displayText = DollarPrice.Replace(node.displayText, "$0");
+        if (!string.IsNullOrEmpty(node.displayText)) node.displayText = DollarPrice.Replace(node.displayText, "$$0");
     }
     internal void FreeRoutes()
     {
