@@ -210,6 +210,8 @@ namespace GameNetcodeStuff
             if (!keepHeldItems) DropAllHeldItems();
             isPlayerDead = true; isPlayerControlled = false; health = 0; causeOfDeath = cause;
             isSinking = false; sinkingValue = 0f;
+            // Growths in the level take root under the local player's body.
+            foreach (var growth in FindObjectsOfType<CadaverGrowthAI>()) growth.OnLocalPlayerDie(this);
         }
 
         public void Revive()
