@@ -290,15 +290,12 @@ public class AsyncOperation : YieldInstruction
 public enum LogType { Error, Assert, Warning, Log, Exception }
 public static class Debug
 {
-    // Stand-in only: every logged line.
-    public static event Action<string> Logged;
     public static bool isDebugBuild => false;
     static void Write(LogType type, object message, string stack = "")
     {
         string text = message?.ToString() ?? "Null";
         string line = type == LogType.Log ? text : $"[{type}] {text}";
         Console.WriteLine(line);
-        Logged?.Invoke(line);
         Application.Raise(text, stack, type);
     }
     public static void Log(object message) => Write(LogType.Log, message);

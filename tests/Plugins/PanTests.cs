@@ -46,7 +46,7 @@ public class PanTests
     {
         Pan.Land();
         var host = NetworkManager.Singleton;
-        var client = Peers.Client();
+        var client = Scenes.Client();
         try
         {
             var p = Pan.Outside(-70f);

@@ -57,7 +57,7 @@ public class PuckActorTests
             Assert.False(dog.PathIsIntersectedByLineOfSight(b));
             Assert.InRange(dog.pathDistance, 20f, 80f);
             // The owner sends its facing ten times a second; another owner's facing is taken from the host.
-            peers.Add(Sphere.Client()); peers.Add(Sphere.Client());
+            peers.Add(Scenes.Client()); peers.Add(Scenes.Client());
             peers[1].CustomMessagingManager.RegisterNamedMessageHandler(Facing, (s, r) => { r.ReadValueSafe(out ulong id); r.ReadValueSafe(out Quaternion q); got.Add((id, q)); });
             dog.targetPlayer = null; dog.movingTowardsTargetPlayer = false;
             Engine.Frames(60);

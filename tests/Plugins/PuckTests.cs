@@ -224,7 +224,7 @@ public class PuckTests
         {
             Sphere.Land();
             var p = Sphere.Stand(30f, Vector3.right, Vector3.forward);
-            peers.Add(Sphere.Client()); peers.Add(Sphere.Client());
+            peers.Add(Scenes.Client()); peers.Add(Scenes.Client());
             peers[1].CustomMessagingManager.RegisterNamedMessageHandler(Frame, (s, r) => { r.ReadValueSafe(out ulong id); r.ReadValueSafe(out Quaternion q); r.ReadValueSafe(out float f); got.Add((id, q, f)); });
             // A remote player, owned by client 1, standing on the surface.
             var body = Scenes.Object("Remote");

@@ -67,8 +67,7 @@ public class TyaurTests
         {
             Ring.Land(s => { for (int i = 0; i < 2; i++) { var g = new GameObject("Apparatus"); g.AddComponent<NetworkObject>(); lungs.Add(g.AddComponent<LungProp>()); } });
             host = NetworkManager.Singleton;
-            guest = new GameObject("Guest").AddComponent<NetworkManager>();
-            guest.StartClient();
+            guest = Scenes.Client();
             var states = new List<byte[]>();
             guest.CustomMessagingManager.RegisterNamedMessageHandler("melmetec.tyaur.brake.state.v1", (s, r) => states.Add(r.ToArray()));
             Assert.InRange(Fall(), .999f, 1.001f);

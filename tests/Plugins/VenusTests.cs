@@ -38,7 +38,7 @@ public class VenusTests
         var mark = World.Mark();
         Land();
         var remote = Rain(JoinClient());
-        var other = Peers.Client();
+        var other = Scenes.Client();
         var got = new System.Collections.Generic.List<(int, double, double)>();
         other.CustomMessagingManager.RegisterNamedMessageHandler("ZenreVel.AcidRain.v2", (sender, r) =>
         {

@@ -25,11 +25,5 @@ public static class Pan
     }
 
     // The local player outside the ship and factory at height y.
-    public static PlayerControllerB Outside(float y)
-    {
-        var p = Scenes.Player;
-        p.TeleportPlayer(new Vector3(40f, y, 40f));
-        p.isInHangarShipRoom = p.isInElevator = p.isInsideFactory = false;
-        return p;
-    }
+    public static PlayerControllerB Outside(float y) => Scenes.Stand(new Vector3(40f, y, 40f));
 }

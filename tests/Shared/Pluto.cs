@@ -52,12 +52,5 @@ public static class Pluto
     }
 
     // The local player outside, standing at (x, y, z) after a few frames.
-    public static PlayerControllerB Stand(float x, float y, float z)
-    {
-        var p = Scenes.Player;
-        p.TeleportPlayer(new Vector3(x, y, z));
-        p.isInHangarShipRoom = p.isInElevator = p.isInsideFactory = false;
-        Engine.Frames(3);
-        return p;
-    }
+    public static PlayerControllerB Stand(float x, float y, float z) => Scenes.Stand(new Vector3(x, y, z), 3);
 }

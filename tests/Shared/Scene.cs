@@ -33,6 +33,24 @@ public static class Scenes
 
     public static void Unload(string name) => SceneManager.UnloadSceneAsync(name);
 
+    // The local player teleported to `at`, outside the ship and the factory, after `frames` frames.
+    public static PlayerControllerB Stand(Vector3 at, int frames = 0)
+    {
+        var p = Player;
+        p.TeleportPlayer(at);
+        p.isInHangarShipRoom = p.isInElevator = p.isInsideFactory = false;
+        Engine.Frames(frames);
+        return p;
+    }
+
+    // A client peer joined to the listening host in this process; destroy its object to leave.
+    public static Unity.Netcode.NetworkManager Client()
+    {
+        var peer = Object("Client").AddComponent<Unity.Netcode.NetworkManager>();
+        peer.StartClient();
+        return peer;
+    }
+
     public static GameObject Object(string name, Transform parent = null, Vector3 position = default)
     {
         var g = new GameObject(name);

@@ -65,14 +65,6 @@ public static class Sphere
         return ai;
     }
 
-    // A client peer connected to the listening host.
-    public static NetworkManager Client()
-    {
-        var peer = Scenes.Object("Client").AddComponent<NetworkManager>();
-        peer.StartClient();
-        return peer;
-    }
-
     // Stands a player on the surface `degrees` from the north pole, outside, facing `heading`.
     public static PlayerControllerB Stand(float degrees, Vector3 toward, Vector3 heading, PlayerControllerB p = null)
     {

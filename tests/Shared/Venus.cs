@@ -83,14 +83,7 @@ public static class Venus
     }
 
     // The local player standing outside on open ground.
-    public static PlayerControllerB Outside(float x = 50f, float z = 50f)
-    {
-        var p = Scenes.Player;
-        p.TeleportPlayer(new Vector3(x, 0.02f, z));
-        p.isInsideFactory = false;
-        Engine.Frame();
-        return p;
-    }
+    public static PlayerControllerB Outside(float x = 50f, float z = 50f) => Scenes.Stand(new Vector3(x, 0.02f, z), 1);
 
     public static VenusRainController Rain(Transform root = null) => (root ?? Root).GetComponent<VenusRainController>();
     public static T Get<T>(Component c, string field) => Traverse.Create(c).Field<T>(field).Value;
@@ -114,7 +107,7 @@ public static class Venus
     // with that peer as Singleton: its Update sits between two components that switch the view.
     public static Transform JoinClient()
     {
-        Client = Peers.Client();
+        Client = Scenes.Client();
         var keep = (Droplets, Sizzling, Haze, Atmosphere, Fog, Wind, Glare, Vent);
         Scenes.Object("As client").AddComponent<AsPeer>().peer = Client;
         var root = Exterior("Client exterior");
@@ -133,13 +126,3 @@ public class AsPeer : MonoBehaviour
     void Update() => NetworkManager.SetSingleton(peer);
 }
 
-public static class Peers
-{
-    // A client peer joined to the listening host in this process; destroy its object to leave.
-    public static NetworkManager Client()
-    {
-        var client = new GameObject("ClientNetworkManager").AddComponent<NetworkManager>();
-        client.StartClient();
-        return client;
-    }
-}
