@@ -350,17 +350,22 @@ public static class Cursor
 }
 
 // The placeholder bundle is a text file listing asset paths; each listed path loads as a blank asset of the asked type.
+// A path may be followed by "field: Type, Type(member)": the blank prefab in that GameObject field gets those
+// components, and each named member is set to the asset itself.
 public class AssetBundle : Object
 {
     static readonly List<AssetBundle> bundles = new();
     string[] paths = Array.Empty<string>();
+    readonly Dictionary<string, string> prefabs = new();
     readonly Dictionary<(string, Type), Object> loadedAssets = new();
     AssetBundle() { }
     public static AssetBundle LoadFromFile(string path)
     {
         if (!File.Exists(path)) { Debug.LogError($"Unable to open archive file: {path}"); return null; }
         var b = new AssetBundle { m_Name = Path.GetFileName(path), isAsset = true };
-        b.paths = File.ReadAllLines(path).Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#")).ToArray();
+        var lines = File.ReadAllLines(path).Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#")).Select(l => l.Split((char[])null, 2, StringSplitOptions.RemoveEmptyEntries)).ToArray();
+        b.paths = lines.Select(l => l[0]).ToArray();
+        foreach (var l in lines.Where(l => l.Length == 2)) b.prefabs[l[0]] = l[1];
         bundles.Add(b);
         return b;
     }
@@ -381,8 +386,21 @@ public class AssetBundle : Object
         var key = (path.ToLowerInvariant(), type);
         if (loadedAssets.TryGetValue(key, out var have) && Alive(have)) return have;
         var o = Blank(type, Path.GetFileNameWithoutExtension(path), Path.GetExtension(path).ToLowerInvariant());
+        if (o != null && prefabs.TryGetValue(path, out var spec)) Prefab(o, spec);
         if (o != null) loadedAssets[key] = o;
         return o;
+    }
+    static void Prefab(Object asset, string spec)
+    {
+        var parts = spec.Split(':', 2);
+        var prefab = (GameObject)asset.GetType().GetField(parts[0]).GetValue(asset);
+        foreach (var part in parts[1].Split(',', StringSplitOptions.TrimEntries))
+        {
+            var name = part.Split('(', ')');
+            var type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name[0])).First(t => t != null);
+            var c = prefab.AddComponent(type);
+            if (name.Length > 1) type.GetField(name[1]).SetValue(c, asset);
+        }
     }
     public T[] LoadAllAssets<T>() where T : Object => paths.Select(p => LoadAsset<T>(p)).Where(a => a != null).ToArray();
     public void Unload(bool unloadAllLoadedObjects)

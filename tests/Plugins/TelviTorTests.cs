@@ -25,6 +25,10 @@ public class TelviTorTests
             Assert.Equal(weapon, i.Item.saveItemVariable);
             Assert.Equal(weapon ? 50 : 100, i.ScrapInfo.GlobalWeight);
             Assert.True(i.Item.isScrap);
+            var copy = Object.Instantiate(i.Item.spawnPrefab);
+            Assert.True(copy.GetComponent<NetworkObject>() != null);
+            Assert.Same(i.Item, copy.GetComponent<GrabbableObject>().itemProperties);
+            Object.DestroyImmediate(copy);
         }
         Assert.Equal(0.3f, Prefab("katzenhelmetscrap").GetComponent<DamageModifierComponent>().damageReductionMultiplier);
         Assert.Equal(15, Prefab("medievalshieldscrap").GetComponent<FlatDamageModifierComponent>().flatDamageReduction);
@@ -179,11 +183,11 @@ public class TelviTorTests
             var p = Arms.Land();
             var luger = Arms.Held("goldenlugerscrap");
             var gun = luger.GetComponent<SimpleWeaponComponent>();
-            var audio = luger.GetComponent<AudioSource>();
             var other = Arms.Player(new Vector3(100f, 0f, 10f));
             Engine.Frame();
             luger.ItemActivate(true, true);
-            Assert.Equal((5, 70, gun.shootSound, 1), (gun.ammo, other.health, audio.LastOneShot, audio.OneShots));
+            Assert.Equal((5, 70), (gun.ammo, other.health));
+            Assert.Equal(luger.transform.position, GameObject.Find("One shot audio").transform.position);
             var flash = GameObject.Find("GoldenLugerParticle(Clone)");
             Assert.Equal(luger.transform.position, flash.transform.position);
             Engine.Frames(119);
@@ -192,10 +196,9 @@ public class TelviTorTests
             Assert.True(flash == null);
             Object.DestroyImmediate(other.gameObject);
             var enemy = Arms.Enemy(new Vector3(100f, 0f, 10f));
-            Object.DestroyImmediate(audio);
+            var audio = luger.gameObject.AddComponent<AudioSource>();
             luger.ItemActivate(true, true);
-            Assert.Equal((4, 98), (gun.ammo, enemy.enemyHP));
-            Assert.Equal(luger.transform.position, GameObject.Find("One shot audio").transform.position);
+            Assert.Equal((4, 98, gun.shootSound, 1), (gun.ammo, enemy.enemyHP, audio.LastOneShot, audio.OneShots));
             // Button up, an empty gun, or a holder on another client: no damage.
             luger.ItemActivate(false, false);
             gun.ammo = 0;
@@ -244,7 +247,7 @@ public class TelviTorTests
             Engine.Frame();
             Assert.True(item.itemProperties.holdButtonUse);
             item.ItemActivate(true, true);
-            var loop = item.GetComponents<AudioSource>()[1];
+            var loop = item.GetComponent<AudioSource>();
             var fx = item.transform.Find("KatzenFlamethrowerParticle(Clone)").GetComponent<ParticleSystem>();
             bool Firing() => item.isBeingUsed && loop.isPlaying && loop.loop && loop.clip == gun.firingSound && fx.isPlaying;
             Assert.True(Firing());

@@ -223,15 +223,16 @@ public class VenusTests
             Assert.Equal(3, items.Length);
             int sum = items.Sum(g => g.scrapValue);
             Assert.Equal(sum, rounds.totalScrapValueInLevel);
-            var points = Root.Find("Venus revision v3/Venus tunnel scrap points").Cast<Transform>().Select(t => t.position + Vector3.up * 0.15f);
+            var points = Root.Find("Venus revision v3/Venus tunnel scrap points").Cast<Transform>().Select(t => t.position);
             foreach (var g in items)
             {
                 var item = g.itemProperties;
-                Assert.Contains(item, new[] { Small, Rare });
+                Assert.True(item.isScrap && !item.twoHanded && item.weight <= 1.1f);
                 Assert.InRange(g.scrapValue, (int)(item.minValue * 0.4f), (int)((item.maxValue - 1) * 0.4f));
-                Assert.Contains(g.transform.position, points);
+                Assert.Contains(points, t => Vector3.Distance(g.transform.position, t) <= 0.151f);
                 g.scrapValue = 0;
             }
+            Assert.Equal(2, items.Count(g => g.itemProperties.name == "KatzenAMRScrap"));
             Engine.Frames(12, 0.05f);
             Assert.Equal(sum, items.Sum(g => g.scrapValue));
             Assert.Equal(2 * sum, rounds.totalScrapValueInLevel);

@@ -19,20 +19,15 @@ public static class Arms
     // A TelviTor item by its DawnLib key "melmetec:<name>".
     public static Item Item(string name) => LethalContent.Items.Values.First(i => i.Key.ToString() == "melmetec:" + name).Item;
 
-    // The item's spawnPrefab instantiated with the authored prefab's components (a NetworkObject, a
-    // PhysicsProp with the Item, an AudioSource), spawned and grabbed by `by` (the local player if null).
+    // A copy of the item's spawnPrefab, spawned and grabbed by `by` (the local player if null).
     public static GrabbableObject Held(string name, PlayerControllerB by = null)
     {
-        var item = Item(name);
         by ??= Scenes.Player;
-        var g = Object.Instantiate(item.spawnPrefab, by.transform.position, by.transform.rotation);
-        var net = g.AddComponent<NetworkObject>();
-        var prop = g.AddComponent<PhysicsProp>();
-        prop.itemProperties = item;
-        g.AddComponent<AudioSource>();
+        var g = Object.Instantiate(Item(name).spawnPrefab, by.transform.position, by.transform.rotation);
+        var net = g.GetComponent<NetworkObject>();
         net.Spawn();
         by.GrabObjectServerRpc(net);
-        return prop;
+        return g.GetComponent<GrabbableObject>();
     }
 
     // Another player: a 1 x 2.5 x 1 body on the player layer standing at `at`.

@@ -17,27 +17,26 @@ public static class Venus
     public static Fog Fog;
     public static AudioSource Wind;
     public static Collider Vent;
-    public static Item Small, Rare;
+    public static Item Small;
     public static NetworkManager Host, Client;
 
     // Lands on Venus with the map seed `seed` (160: first warning 25.9 s after landing, rain 12.1 s,
-    // next warning 42.1 s after that rain's start, three tunnel items; 17: no tunnel scrap).
+    // next warning 42.1 s after that rain's start, three tunnel items: two of DawnLib's KatzenAMR and a
+    // Bolt; 17: no tunnel scrap). The items below join the scrap table of the balance donor Offense,
+    // which Venus takes.
     public static void Land(int seed = 160)
     {
-        var table = new List<SpawnableItemWithRarity>();
         Scenes.Land(4, scene =>
         {
+            var table = StartOfRound.Instance.levels[1].spawnableScrap;
             StartOfRound.Instance.randomMapSeed = seed;
             Root = Exterior("ZenreVel_Exterior");
             Scenes.Box("Ground", new Vector3(50f, -0.5f, 50f), new Vector3(200f, 1f, 200f));
-            Small = Scrap(table, "Bolt", 3, 20, 40);
-            Rare = Scrap(table, "Cog", 1, 50, 60);
+            Small = Scrap(table, "Bolt", 1000, 20, 40);
             Scrap(table, "Engine", 100, 90, 99).twoHanded = true;
             Scrap(table, "Anvil", 100, 90, 99).weight = 1.5f;
             Scrap(table, "Shovel", 100, 90, 99).isScrap = false;
         });
-        // Only these items (after the loader's additions), on Venus and on the balance donor Offense.
-        StartOfRound.Instance.currentLevel.spawnableScrap = StartOfRound.Instance.levels[1].spawnableScrap = table;
         Host = NetworkManager.Singleton;
     }
 
