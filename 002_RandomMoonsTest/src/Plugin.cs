@@ -188,7 +188,7 @@ internal sealed class Plugin
     /// touched by FreeNode.
     /// </summary>
     internal static bool IsRouteNode(TerminalNode node) => node != null && (node.buyRerouteToMoon >= 0 || node.buyRerouteToMoon == -2 || node.displayPlanetInfo >= 0);
-    private static readonly Regex DollarPrice = new(@"\$\d[\d,]*", RegexOptions.Compiled);
+    private static readonly Regex DollarPrice = new(@"\$\d(?:[\d,]*\d)?", RegexOptions.Compiled);
     internal static void FreeNode(TerminalNode node)
     {
         if (!IsRouteNode(node)) return;

@@ -145,8 +145,8 @@ public class RandomRouteTests
         Assert.Equal((0, "$0"), (prompt.itemCost, prompt.displayText));
         receipt.itemCost = 5000; T.LoadNewNodeIfAffordable(receipt);
         Assert.Equal(("134340Pluto", 300), (Here, T.groupCredits));
-        prompt.displayText = "Costs $2,000."; T.LoadNewNode(prompt);
-        Assert.Contains("Costs $0.", T.screenText.text);
+        prompt.displayText = "Cinder: landing fee $1,500, weather clear."; T.LoadNewNode(prompt);
+        Assert.Contains("Cinder: landing fee $0, weather clear.", T.screenText.text);
         foreach (var n in kept) { Assert.Equal((1000, "$1,000 or $25."), (n.itemCost, n.displayText)); Object.DestroyImmediate(n); }
         var e = PatchedContent.GetExtendedLevel(StartOfRound.Instance.levels[1]);
         e.RoutePrice = 500;
