@@ -41,7 +41,13 @@ public static class Lobby
 
     public static void RouteTo(int levelId) => StartOfRound.Instance.ChangeLevel(levelId);
     public static void Land() => StartOfRound.Instance.StartGame();
-    public static void Leave() => StartOfRound.Instance.ShipLeave();
+    // Runs frames through the take-off until the ship is in orbit.
+    public static void Leave()
+    {
+        var round = StartOfRound.Instance;
+        round.ShipLeave();
+        while (round.shipIsLeaving) Engine.Frame();
+    }
 
     public static void Close()
     {

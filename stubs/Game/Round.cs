@@ -1,4 +1,5 @@
 // Stand-in for the host game's round managers: StartOfRound (routing, landing, leaving), TimeOfDay, RoundManager, GameNetworkManager, HUDManager.
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -85,13 +86,19 @@ public class StartOfRound : MonoBehaviour
             if (player != null) player.SetAllItemsInElevator(player.isInHangarShipRoom, player.isInElevator);
     }
 
-    // The ship takes off; the day ends at once.
+    // The ship takes off: the level stays loaded with shipIsLeaving set for a few seconds, then the day ends.
     public void ShipLeave()
     {
         if (inShipPhase || shipIsLeaving) return;
         shipIsLeaving = true; shipDoorsEnabled = false;
         if (TimeOfDay.Instance != null) TimeOfDay.Instance.currentDayTimeStarted = false;
-        EndOfGame();
+        StartCoroutine(TakeOff());
+    }
+
+    IEnumerator TakeOff()
+    {
+        yield return new WaitForSeconds(4f);
+        if (shipIsLeaving) EndOfGame();
     }
 
     // Unloads the level, brings everyone back aboard alive and returns the ship to orbit.

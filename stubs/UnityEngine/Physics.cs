@@ -117,9 +117,10 @@ namespace UnityEngine
         const float Inf = float.PositiveInfinity;
         const QueryTriggerInteraction Global = QueryTriggerInteraction.UseGlobal;
 
+        // The single-hit casts do not detect colliders that the shape overlaps at the start.
         static bool First(Vector3 a, Vector3 b, float r, Vector3 dir, out RaycastHit hit, float max, int mask, QueryTriggerInteraction q)
         {
-            var list = Query.Cast(a, b, r, dir, max, mask, q, null);
+            var list = Query.Cast(a, b, r, dir, max, mask, q, null, false);
             hit = default;
             for (int i = 0; i < list.Count; i++) if (hit.m_Collider == null || list[i].distance < hit.distance) hit = list[i];
             return hit.m_Collider != null;

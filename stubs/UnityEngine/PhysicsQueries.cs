@@ -72,7 +72,7 @@ namespace UnityEngine
         }
 
         // One hit per collider (its first contact). solid = false drops shapes the start already
-        // overlaps (CharacterController use) instead of reporting them at distance 0.
+        // overlaps (single-hit casts, CharacterController) instead of reporting them at distance 0.
         internal static List<RaycastHit> Cast(Vector3 a, Vector3 b, float r, Vector3 dir, float max, int mask, QueryTriggerInteraction q, Collider only, bool solid = true)
         {
             hits.Clear();

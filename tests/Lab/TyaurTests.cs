@@ -33,10 +33,18 @@ public class TyaurLabTests
     }
 
     [Fact]
-    public void SkyFixturePassesOnTheRing()
+    public void SkyFixtureAndPreviewPassOnTheRing()
     {
+        var render = AccessTools.Method(typeof(UnityEngine.Rendering.HighDefinition.HDRISky).Assembly.GetType("UnityEngine.Rendering.HighDefinition.HDRISkyRenderer"), "RenderSky");
         Ring.Load();
-        try { TyaurSkySpin.Verify(); }
+        try
+        {
+            TyaurSkySpin.Verify();
+            TyaurSkySpin.BeginPreview();
+            Assert.Contains(Harmony.GetPatchInfo(render).Prefixes, x => x.owner == "melmetec.tyaur.sky.preview");
+            TyaurSkySpin.EndPreview();
+            Assert.DoesNotContain("melmetec.tyaur.sky.preview", Harmony.GetPatchInfo(render)?.Owners.ToArray() ?? new string[0]);
+        }
         finally { Ring.Unload(); }
         Assert.True(Lab.Logged("TYAUR_SKY_AXIS_OK"));
     }

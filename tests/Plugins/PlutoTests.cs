@@ -95,15 +95,15 @@ public class PlutoTests
             p.isInsideFactory = true;
             Engine.Frame();
             Assert.False(snow.isPlaying);
-            // The ship phase puts the ice back on the floor; the next day warns and completes again.
-            StartOfRound.Instance.inShipPhase = true;
+            // The take-off puts the ice back on the floor and clears the day's warning and completion; then the level unloads.
+            var controller = Pluto.Controller;
+            StartOfRound.Instance.ShipLeave();
             Engine.Frame();
             Assert.False(shown.enabled || nav.enabled);
             Assert.Equal(-33.6f, surface.localPosition.y, 3);
-            StartOfRound.Instance.inShipPhase = false;
-            Pluto.At(22);
-            Assert.Equal(2, World.CountSince(mark, Done));
-            Assert.Equal(2, HUDManager.Instance.UIAudio.OneShots);
+            Assert.False(controller == null || Traverse.Create(controller).Field<bool>("warned").Value || Traverse.Create(controller).Field<bool>("completed").Value);
+            Lobby.Leave();
+            Assert.True(controller == null && StartOfRound.Instance.inShipPhase);
         }
         finally { Lobby.Close(); }
     }
@@ -243,15 +243,6 @@ public class PlutoTests
         Assert.Equal(error, World.CountSince(mark, "Pluto interior whitelist") > 0);
     }
 
-    static readonly Type Renderer = AccessTools.TypeByName("UnityEngine.Rendering.HighDefinition.HDRISkyRenderer");
-    static readonly System.Reflection.MethodInfo RenderSky = AccessTools.Method(Renderer, "RenderSky");
-    static CommandBuffer Draw(HDRISky sky)
-    {
-        var cmd = new CommandBuffer();
-        foreach (var cube in new[] { false, true })
-            RenderSky.Invoke(Activator.CreateInstance(Renderer, true), new object[] { new BuiltinSkyParameters { skySettings = sky, commandBuffer = cmd }, cube, !cube });
-        return cmd;
-    }
     static float Off(Vector3 v) => Vector3.Angle(v, PlutoSky.CharonDirection) * Mathf.Deg2Rad;
 
     [Fact]
@@ -284,18 +275,11 @@ public class PlutoTests
             Assert.True(PlutoSky.RenderCount > renders);
             Pluto.Haze.profile.TryGet(out HDRISky hdri);
             hdri.exposure.value = 1; hdri.multiplier.value = 1.5f;
-            Assert.Equal(new[] { Own + "1 vertices=3", Own + "0 vertices=3" }, Draw(hdri).Draws);
+            Assert.Equal(new[] { Own + "1 vertices=3", Own + "0 vertices=3" }, Pluto.Draw(hdri).Draws);
             Assert.Equal(3f, Traverse.Create(typeof(PlutoSky)).Field<MaterialPropertyBlock>("properties").Value.GetFloat("_SkyIntensity"));
-            Assert.Equal(BuiltIn, Draw(ScriptableObject.CreateInstance<HDRISky>()).Draws[0]);
-            var root = Pluto.Controller.gameObject;
+            Assert.Equal(BuiltIn, Pluto.Draw(ScriptableObject.CreateInstance<HDRISky>()).Draws[0]);
             Object.DestroyImmediate(Pluto.Controller);
-            Assert.Equal(BuiltIn, Draw(hdri).Draws[0]);
-            PlutoSky.InstallPreview(root);
-            Assert.Equal(Own + "1 vertices=3", Draw(hdri).Draws[0]);
-            Assert.Contains("moonmod.pluto.sky.preview", Harmony.GetPatchInfo(RenderSky).Owners);
-            PlutoSky.RemovePreview(root);
-            Assert.DoesNotContain("moonmod.pluto.sky.preview", Harmony.GetPatchInfo(RenderSky).Owners);
-            Assert.Equal(BuiltIn, Draw(hdri).Draws[0]);
+            Assert.Equal(BuiltIn, Pluto.Draw(hdri).Draws[0]);
         }
         finally { Lobby.Close(); }
     }

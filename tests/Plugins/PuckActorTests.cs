@@ -123,17 +123,18 @@ public class PuckActorTests
             var landing = Sphere.Surface(Sphere.From(120f, Vector3.forward));
             mech.StartFlying(landing);
             var flying = Traverse.Create(mech).Field<bool>("inFlyingMode");
-            float top = 0f;
+            float top = 0f, far = 0f;
             for (int i = 0; i < 150; i++)
             {
                 Engine.Frame();
                 float r = (snake.transform.position - C).magnitude;
+                far = Mathf.Max(far, Vector3.Angle(snake.transform.position - C, Vector3.right) * Mathf.Deg2Rad * 37.54f);
                 Assert.InRange(r, 37.5f, 39.7f);
                 top = Mathf.Max(top, r);
                 if (flying.Value) Assert.True(PuckSurface.Ground(mech.transform.position, out var g) && Mathf.Abs(Vector3.Distance(g, mech.transform.position) - 2f) < .1f);
                 Assert.True(bird.flying && OnGround(bird, 6f));
             }
-            Assert.True(top > 38.5f && OnGround(snake) && Vector3.Angle(snake.transform.position - C, Vector3.right) * Mathf.Deg2Rad * 37.54f is > 2f and < 4.85f);
+            Assert.True(top > 38.5f && OnGround(snake) && far is > 2f and < 4.85f);
             Assert.True(!flying.Value && OnGround(mech) && Vector3.Distance(mech.transform.position, landing) < 1f);
             mech.transform.position += PuckWorld.UpAt(mech.transform.position) * 3f;
             Engine.Frame();

@@ -74,14 +74,12 @@ public class PuckTests
             p.isInsideFactory = false;
             Engine.Frame();
             Assert.True(motor.Radial);
-            // Aboard a ship that is taking off.
-            StartOfRound.Instance.shipIsLeaving = p.isInHangarShipRoom = true;
+            // Aboard the ship as it takes off, then in orbit with the level unloaded.
+            p.isInHangarShipRoom = true;
+            StartOfRound.Instance.ShipLeave();
             Engine.Frame();
-            Assert.True(!motor.Radial && p.thisController.enabled);
-            StartOfRound.Instance.shipIsLeaving = false;
-            Engine.Frame();
-            Assert.True(motor.Radial);
-            Scenes.Unload("15Puck");
+            Assert.True(!motor.Radial && p.thisController.enabled && PuckWorld.Motors.Count == 1);
+            Lobby.Leave();
             Assert.True(!motor.Radial && p.thisController.enabled && PuckWorld.Motors.Count == 0);
         }
         finally { Lobby.Close(); PuckWorld.Clear(); }

@@ -156,12 +156,6 @@ public class TyaurTests
             profile.Add<HDRISky>().hdriSky.Override(otherCube);
             var plain = Sky();
             Assert.True(plain.screen == plain.original && plain.cube == plain.original);
-
-            TyaurSkySpin.BeginPreview();
-            Assert.Contains(Harmony.GetPatchInfo(render).Prefixes, x => x.owner == "melmetec.tyaur.sky.preview");
-            TyaurSkySpin.EndPreview();
-            var left = Harmony.GetPatchInfo(render).Prefixes.Select(x => x.owner);
-            Assert.True(left.Contains("melmetec.puck") && !left.Contains("melmetec.tyaur.sky.preview"));
         }
         finally
         {

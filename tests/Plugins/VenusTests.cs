@@ -60,10 +60,13 @@ public class VenusTests
             Assert.All(got, m => Assert.Equal((1, start, end), m));
             Until(() => Get<int>(host, "eventId") == 2);
             Assert.Equal(start + 42.1 - 5, Now, 1);
-            StartOfRound.Instance.shipIsLeaving = true;
+            StartOfRound.Instance.ShipLeave();
             Engine.Frame();
+            Assert.True(host != null);
             foreach (var c in new[] { host, remote })
                 Assert.Equal((0, -1.0, -1.0), Schedule(c));
+            Lobby.Leave();
+            Assert.True(host == null);
         }
         finally { Object.DestroyImmediate(other.gameObject); Close(); }
     }

@@ -51,6 +51,16 @@ public static class Pluto
         Engine.Frames(frames);
     }
 
+    // The engine's HDRI sky step for `sky`, screen pass then cubemap pass, into one command buffer.
+    public static CommandBuffer Draw(HDRISky sky)
+    {
+        var renderer = typeof(HDRISky).Assembly.GetType("UnityEngine.Rendering.HighDefinition.HDRISkyRenderer");
+        var cmd = new CommandBuffer();
+        foreach (var cube in new[] { false, true })
+            renderer.GetMethod("RenderSky").Invoke(System.Activator.CreateInstance(renderer, true), new object[] { new BuiltinSkyParameters { skySettings = sky, commandBuffer = cmd }, cube, !cube });
+        return cmd;
+    }
+
     // The local player outside, standing at (x, y, z) after a few frames.
     public static PlayerControllerB Stand(float x, float y, float z) => Scenes.Stand(new Vector3(x, y, z), 3);
 }
