@@ -66,6 +66,5 @@ namespace BepInEx
         public static string GameRootPath => Environment.CurrentDirectory;
         public static string BepInExRootPath => Path.Combine(GameRootPath, "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
     }
 }

@@ -46,8 +46,6 @@ namespace Dawn
     {
         readonly Dictionary<NamespacedKey<T>, T> entries = new Dictionary<NamespacedKey<T>, T>();
         public IEnumerable<T> Values => entries.Values;
-        public int Count => entries.Count;
-        public bool TryGetValue(NamespacedKey<T> key, out T value) => entries.TryGetValue(key, out value);
         public void Register(NamespacedKey<T> key, T value) => entries[key] = value;
         public bool Remove(NamespacedKey<T> key) => entries.Remove(key);
     }

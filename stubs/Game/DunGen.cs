@@ -17,7 +17,6 @@ namespace DunGen
     {
         public Graph.DungeonFlow DungeonFlow;
         public int Seed;
-        public bool ShouldRandomizeSeed;
         public Dungeon CurrentDungeon;
     }
 

@@ -8,16 +8,14 @@ using UnityEngine.AI;
 
 public class EnemyType : ScriptableObject
 {
-    public string enemyName;
     public GameObject enemyPrefab, nestSpawnPrefab;
-    public bool isOutsideEnemy, isDaytimeEnemy;
+    public bool isOutsideEnemy;
 }
 
 [Serializable]
 public class SpawnableEnemyWithRarity
 {
     public EnemyType enemyType;
-    public int rarity;
 }
 
 // Sits on an enemy's hit colliders and points at the enemy that owns them.
@@ -27,10 +25,7 @@ public class EnemyAICollisionDetect : MonoBehaviour
 }
 
 // Marks an object (a nest) that an enemy type places in the level.
-public class EnemyAINestSpawnObject : MonoBehaviour
-{
-    public EnemyType enemyType;
-}
+public class EnemyAINestSpawnObject : MonoBehaviour { }
 
 public class EnemyAI : NetworkBehaviour
 {
@@ -133,15 +128,6 @@ public class EnemyAI : NetworkBehaviour
                 && !Physics.Linecast(eye, p.gameplayCamera.transform.position, EnvironmentMask, QueryTriggerInteraction.Ignore))) return true;
         }
         return false;
-    }
-
-    // The offset-th nearest AI node that can be reached unseen (or any nearest one as a fallback).
-    public Transform ChooseClosestNodeToPosition(Vector3 pos, bool avoidLineOfSight = false, int offset = 0)
-    {
-        GameObject[] nodes = allAINodes.Where(n => n != null).OrderBy(n => Vector3.Distance(pos, n.transform.position)).ToArray();
-        foreach (GameObject node in nodes.Skip(offset))
-            if (!PathIsIntersectedByLineOfSight(node.transform.position, false, avoidLineOfSight)) return node.transform;
-        return nodes.Length > 0 ? nodes[Mathf.Clamp(offset, 0, nodes.Length - 1)].transform : null;
     }
 
     // The nearest living player in this enemy's area within range that it can see from eyeHeight.

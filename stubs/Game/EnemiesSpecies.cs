@@ -31,13 +31,6 @@ public class MouthDogAI : EnemyAI
     public Vector3 lastHeardNoisePosition;
     public bool heardNoise;
 
-    public void DetectNoise(Vector3 noisePosition, float noiseLoudness, int timesPlayedInOneSpot = 0, int noiseID = 0)
-    {
-        if (isEnemyDead || noiseLoudness < .25f) return;
-        lastHeardNoisePosition = noisePosition;
-        heardNoise = true;
-    }
-
     public override void DoAIInterval()
     {
         if (!heardNoise || inSpecialAnimation || !agent.enabled) { base.DoAIInterval(); return; }

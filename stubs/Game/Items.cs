@@ -7,15 +7,14 @@ using UnityEngine;
 public class Item : ScriptableObject
 {
     public string itemName;
-    public int itemId;
     public GameObject spawnPrefab;
     public bool isScrap, twoHanded, holdButtonUse, saveItemVariable;
     public float weight = 1f;
-    public int creditsWorth, minValue, maxValue;
+    public int minValue, maxValue;
     public Vector3 restingRotation;
     public float verticalOffset;
     public int floorYOffset;
-    public AudioClip grabSFX, dropSFX;
+    public AudioClip dropSFX;
 }
 
 public class SpawnableItemWithRarity
@@ -28,7 +27,7 @@ public class GrabbableObject : NetworkBehaviour
 {
     public Item itemProperties;
     public PlayerControllerB playerHeldBy;
-    public bool grabbable = true, isHeld, isPocketed, isBeingUsed, heldByPlayerOnServer;
+    public bool isHeld, isPocketed, isBeingUsed, heldByPlayerOnServer;
     public bool isInFactory, isInShipRoom, isInElevator;
     public int scrapValue;
     // The object this one follows while held (null when free).
@@ -110,14 +109,6 @@ public class GrabbableObject : NetworkBehaviour
     public virtual void DiscardItem()
     {
         playerHeldBy = null; isHeld = false; isPocketed = false; isBeingUsed = false; heldByPlayerOnServer = false;
-    }
-
-    // Use of the held item: a hold-to-use item is used while the button is down, others toggle on each press.
-    public void UseItemOnClient(bool buttonDown = true)
-    {
-        if (!isHeld || isPocketed || itemProperties == null) return;
-        if (!buttonDown && !itemProperties.holdButtonUse) return;
-        ItemActivate(itemProperties.holdButtonUse ? buttonDown : !isBeingUsed, buttonDown);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -3,15 +3,14 @@ using System.Collections.Generic;
 using DunGen.Graph;
 using UnityEngine;
 
-public enum LevelWeatherType { None = -1, DustClouds, Rainy, Stormy, Foggy, Flooded, Eclipsed }
+public enum LevelWeatherType { None = -1, Foggy, Eclipsed }
 
 public class SelectableLevel : ScriptableObject
 {
     public int levelID;
-    public string PlanetName, sceneName, LevelDescription, riskLevel;
+    public string PlanetName, sceneName, riskLevel;
     public bool spawnEnemiesAndScrap = true, planetHasTime = true, lockedForDemo;
     public LevelWeatherType currentWeather = LevelWeatherType.None;
-    public float factorySizeMultiplier = 1f;
     // Interiors: id indexes RoundManager.dungeonFlowTypes.
     public IntWithRarity[] dungeonFlowTypes = new IntWithRarity[0];
     public List<SpawnableItemWithRarity> spawnableScrap = new List<SpawnableItemWithRarity>();
@@ -33,12 +32,11 @@ public class IntWithRarity
     public LevelAmbienceLibrary overrideLevelAmbience;
 }
 
-public class LevelAmbienceLibrary : ScriptableObject { public AudioClip[] insideAmbience, outsideAmbience; }
+public class LevelAmbienceLibrary : ScriptableObject { }
 
 public class IndoorMapType
 {
     public DungeonFlow dungeonFlow;
-    public float MapTileSize = 1f;
 }
 
 public class SpawnableMapObject
@@ -61,11 +59,4 @@ public class ManualCameraRenderer : MonoBehaviour
     public GameNetcodeStuff.PlayerControllerB targetedPlayer;
     public int targetTransformIndex;
     public List<TransformAndName> radarTargets = new List<TransformAndName>();
-
-    public void SwitchRadarTargetAndSync(int index)
-    {
-        if (index < 0 || index >= radarTargets.Count) return;
-        targetTransformIndex = index;
-        targetedPlayer = radarTargets[index].transform != null ? radarTargets[index].transform.GetComponent<GameNetcodeStuff.PlayerControllerB>() : null;
-    }
 }

@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 using Unity.Netcode;
 using UnityEngine;
 
-public enum CauseOfDeath { Unknown, Bludgeoning, Gravity, Blast, Strangulation, Suffocation, Mauling, Gunshots, Crushing, Drowning, Electrocution, Burning, Stabbing }
+public enum CauseOfDeath { Unknown, Bludgeoning, Gravity, Blast, Suffocation, Burning }
 
 namespace GameNetcodeStuff
 {

@@ -5,7 +5,7 @@ using UnityEngine;
 public class ItemDropship : NetworkBehaviour
 {
     public Transform deliverVehiclePoint;
-    public bool deliveringVehicle, untetheredVehicle;
+    public bool untetheredVehicle;
 }
 
 public class VehicleController : NetworkBehaviour

@@ -23,7 +23,7 @@ namespace LethalLevelLoader
         }
     }
 
-    public enum ContentType { Vanilla, Custom, Any }
+    public enum ContentType { Vanilla, Custom }
 
     public class ContentTag : ScriptableObject
     {
@@ -70,7 +70,6 @@ namespace LethalLevelLoader
         public ContentType ContentType;
         // Vanilla flows: the id a level's dungeonFlowTypes entries refer to.
         public int DungeonID = -1;
-        public List<ContentTag> ContentTags = new List<ContentTag>();
         // Custom flows: rarity per level, keyed by planet name, scene name or content tag (any case).
         public Dictionary<string, int> LevelMatches = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
     }
@@ -85,8 +84,6 @@ namespace LethalLevelLoader
     public static class PatchedContent
     {
         public static List<ExtendedLevel> ExtendedLevels { get; } = new List<ExtendedLevel>();
-        public static List<ExtendedLevel> VanillaExtendedLevels => ExtendedLevels.Where(l => l.ContentType == ContentType.Vanilla).ToList();
-        public static List<ExtendedLevel> CustomExtendedLevels => ExtendedLevels.Where(l => l.ContentType == ContentType.Custom).ToList();
         public static List<ExtendedDungeonFlow> ExtendedDungeonFlows { get; } = new List<ExtendedDungeonFlow>();
         public static List<ExtendedDungeonFlow> VanillaExtendedDungeonFlows => ExtendedDungeonFlows.Where(f => f.ContentType == ContentType.Vanilla).ToList();
         public static List<ExtendedDungeonFlow> CustomExtendedDungeonFlows => ExtendedDungeonFlows.Where(f => f.ContentType == ContentType.Custom).ToList();

@@ -3,7 +3,7 @@ using System;
 
 namespace UnityEngine.AI;
 
-public enum NavMeshPathStatus { PathComplete = 0, PathPartial = 1, PathInvalid = 2 }
+public enum NavMeshPathStatus { PathComplete = 0, PathInvalid = 2 }
 public enum NavMeshObstacleShape { Capsule = 0, Box = 1 }
 
 public struct NavMeshHit
@@ -38,11 +38,6 @@ public static class NavMesh
         path.m_Status = NavMeshPathStatus.PathComplete;
         return true;
     }
-    public static bool Raycast(Vector3 sourcePosition, Vector3 targetPosition, out NavMeshHit hit, int areaMask)
-    {
-        hit = new NavMeshHit { position = targetPosition, normal = Vector3.up, distance = Vector3.Distance(sourcePosition, targetPosition), mask = 1, hit = false };
-        return false;
-    }
 }
 
 // Moves straight along its path at speed while enabled, like a plain agent on an open navmesh.
@@ -53,36 +48,16 @@ public sealed class NavMeshAgent : Behaviour
     int corner;
     public float speed { get; set; } = 3.5f;
     public float angularSpeed { get; set; } = 120;
-    public float acceleration { get; set; } = 8;
     public float stoppingDistance { get; set; }
-    public bool autoBraking { get; set; } = true;
     public bool updatePosition { get; set; } = true;
     public bool updateRotation { get; set; } = true;
     public bool isStopped { get; set; }
-    public float radius { get; set; } = 0.5f;
-    public float height { get; set; } = 2;
     public int areaMask { get; set; } = NavMesh.AllAreas;
-    public bool isOnOffMeshLink => false;
     public bool isOnNavMesh => isActiveAndEnabled;
-    public bool pathPending => false;
     public bool hasPath => m_Path.m_Status != NavMeshPathStatus.PathInvalid && corner < m_Path.m_Corners.Length;
-    public NavMeshPathStatus pathStatus => m_Path.m_Status;
-    public NavMeshPath path { get => m_Path; set { m_Path = value ?? new NavMeshPath(); corner = 1; } }
     public Vector3 nextPosition { get; set; }
-    public Vector3 steeringTarget => hasPath ? m_Path.m_Corners[corner] : transform.position;
-    public Vector3 desiredVelocity => hasPath && !isStopped ? (steeringTarget - transform.position).normalized * speed : Vector3.zero;
     public Vector3 velocity { get => m_Velocity; set => m_Velocity = value; }
     public Vector3 destination { get => m_Destination; set => SetDestination(value); }
-    public float remainingDistance
-    {
-        get
-        {
-            if (!hasPath) return m_Path.m_Status == NavMeshPathStatus.PathInvalid ? float.PositiveInfinity : 0;
-            float d = Vector3.Distance(transform.position, m_Path.m_Corners[corner]);
-            for (int i = corner + 1; i < m_Path.m_Corners.Length; i++) d += Vector3.Distance(m_Path.m_Corners[i - 1], m_Path.m_Corners[i]);
-            return d;
-        }
-    }
     public bool SetDestination(Vector3 target)
     {
         if (!isOnNavMesh) { Debug.LogError("\"SetDestination\" can only be called on an active agent that has been placed on a NavMesh."); return false; }
@@ -99,7 +74,6 @@ public sealed class NavMeshAgent : Behaviour
         return true;
     }
     public void ResetPath() { m_Path.ClearCorners(); corner = 0; m_Velocity = Vector3.zero; }
-    public void Move(Vector3 offset) { transform.position += offset; nextPosition = transform.position; }
 
     void Update()
     {
@@ -121,10 +95,7 @@ public sealed class NavMeshAgent : Behaviour
 public sealed class NavMeshObstacle : Behaviour
 {
     public NavMeshObstacleShape shape { get; set; } = NavMeshObstacleShape.Capsule;
-    public Vector3 center { get; set; }
     public Vector3 size { get; set; } = Vector3.one;
-    public float radius { get; set; } = 0.5f;
-    public float height { get; set; } = 2;
     public bool carving { get; set; }
     public bool carveOnlyStationary { get; set; } = true;
     public float carvingMoveThreshold { get; set; } = 0.1f;

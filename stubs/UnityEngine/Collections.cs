@@ -1,4 +1,4 @@
 // Stand-in for Unity.Collections: allocator labels (buffers here are managed arrays).
 namespace Unity.Collections;
 
-public enum Allocator { Invalid = 0, None = 1, Temp = 2, TempJob = 3, Persistent = 4, AudioKernel = 5 }
+public enum Allocator { Temp = 2, Persistent = 4 }

@@ -81,7 +81,7 @@ public static class Engine
         catch (Exception e) { Debug.LogException(e); }
         return null;
     }
-    static void Call(Component c, string name) { if (Send(c, name) is IEnumerator e && c is MonoBehaviour mb) StartCoroutine(mb, e, null); }
+    static void Call(Component c, string name) { if (Send(c, name) is IEnumerator e && c is MonoBehaviour mb) StartCoroutine(mb, e); }
 
     // Brings one GameObject subtree's messages in line with its active state.
     internal static void Refresh(GameObject g)
@@ -150,17 +150,17 @@ public static class Engine
         g.MarkDestroyed();
     }
 
-    internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine, string invoke)
+    internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
     {
         if (routine == null || !Object.Alive(owner)) return null;
-        if (invoke == null && !owner.m_GameObject.live) { Debug.LogError($"Coroutine couldn't be started because the the game object '{owner.name}' is inactive!"); return null; }
-        var co = new Coroutine { owner = owner, root = routine, invoke = invoke };
+        if (!owner.m_GameObject.live) { Debug.LogError($"Coroutine couldn't be started because the the game object '{owner.name}' is inactive!"); return null; }
+        var co = new Coroutine { owner = owner, root = routine };
         co.stack.Push(routine);
         coroutines.Add(co);
         Step(co);
         return co;
     }
-    // Runs a coroutine to its next yield; a yielded IEnumerator (WaitUntil included) runs nested.
+    // Runs a coroutine to its next yield; a yielded IEnumerator runs nested.
     static void Step(Coroutine co)
     {
         co.frame = Time.frameCount;
@@ -195,23 +195,11 @@ public static class Engine
         foreach (var co in coroutines.ToArray())
         {
             if (co.done) continue;
-            if (!Object.Alive(co.owner) || co.invoke == null && !co.owner.m_GameObject.live) { co.done = true; continue; }
+            if (!Object.Alive(co.owner) || !co.owner.m_GameObject.live) { co.done = true; continue; }
             if (phase == 0 && co.frame == Time.frameCount) continue;
             if (Ready(co, phase)) Step(co);
         }
         coroutines.RemoveAll(c => c.done);
-    }
-    internal static IEnumerator InvokeRoutine(MonoBehaviour mb, string name, float delay, float repeat)
-    {
-        var m = Msg(mb.GetType(), name);
-        if (m == null) { Debug.LogError($"Trying to Invoke method: {mb.GetType().Name}.{name} couldn't be called."); yield break; }
-        yield return new WaitForSeconds(delay);
-        while (true)
-        {
-            try { ((Action)Delegate.CreateDelegate(typeof(Action), mb, m))(); } catch (Exception e) { Debug.LogException(e); }
-            if (repeat <= 0) yield break;
-            yield return new WaitForSeconds(repeat);
-        }
     }
 
     static void Render()
@@ -238,11 +226,8 @@ public static class Time
     public static double unscaledTimeAsDouble => ut;
     public static float unscaledDeltaTime => udt;
     public static float fixedDeltaTime { get; set; } = 0.02f;
-    public static float fixedTime => (float)t;
     public static float timeScale { get; set; } = 1f;
     public static float timeSinceLevelLoad => (float)(t - levelStart);
-    public static float realtimeSinceStartup => (float)ut;
-    public static double realtimeSinceStartupAsDouble => ut;
     public static int frameCount { get; private set; }
     internal static void Advance(float dt) { udt = dt; ut += dt; dts = dt * timeScale; t += dts; frameCount++; }
 }
@@ -257,40 +242,19 @@ public sealed class Coroutine : YieldInstruction
     internal double until;
     internal int frame;
     internal bool done;
-    internal string invoke;
 }
 public sealed class WaitForSeconds : YieldInstruction { internal float m_Seconds; public WaitForSeconds(float seconds) { m_Seconds = seconds; } }
 public sealed class WaitForEndOfFrame : YieldInstruction { }
 public sealed class WaitForFixedUpdate : YieldInstruction { }
-public abstract class CustomYieldInstruction : IEnumerator
-{
-    public abstract bool keepWaiting { get; }
-    public object Current => null;
-    public bool MoveNext() => keepWaiting;
-    public virtual void Reset() { }
-}
-public sealed class WaitUntil : CustomYieldInstruction { readonly Func<bool> p; public WaitUntil(Func<bool> predicate) { p = predicate; } public override bool keepWaiting => !p(); }
-public sealed class WaitWhile : CustomYieldInstruction { readonly Func<bool> p; public WaitWhile(Func<bool> predicate) { p = predicate; } public override bool keepWaiting => p(); }
-public class WaitForSecondsRealtime : CustomYieldInstruction
-{
-    double until = -1;
-    public float waitTime { get; set; }
-    public WaitForSecondsRealtime(float time) { waitTime = time; }
-    public override bool keepWaiting { get { if (until < 0) until = Time.realtimeSinceStartupAsDouble + waitTime; if (Time.realtimeSinceStartupAsDouble < until) return true; until = -1; return false; } }
-}
 // Stand-in loads are synchronous, so every operation is done when returned.
 public class AsyncOperation : YieldInstruction
 {
     public bool isDone => true;
-    public float progress => 1f;
-    public bool allowSceneActivation { get; set; } = true;
-    public event Action<AsyncOperation> completed { add => value?.Invoke(this); remove { } }
 }
 
-public enum LogType { Error, Assert, Warning, Log, Exception }
+public enum LogType { Error, Warning, Log, Exception }
 public static class Debug
 {
-    public static bool isDebugBuild => false;
     static void Write(LogType type, object message, string stack = "")
     {
         string text = message?.ToString() ?? "Null";
@@ -299,54 +263,27 @@ public static class Debug
         Application.Raise(text, stack, type);
     }
     public static void Log(object message) => Write(LogType.Log, message);
-    public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
     public static void LogWarning(object message) => Write(LogType.Warning, message);
-    public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
     public static void LogError(object message) => Write(LogType.Error, message);
-    public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
     public static void LogException(Exception exception) => Write(LogType.Exception, exception, exception.StackTrace ?? "");
-    public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, message); }
-    public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0, bool depthTest = true) { }
-    public static void DrawRay(Vector3 start, Vector3 dir, Color color = default, float duration = 0, bool depthTest = true) { }
 }
 
 public static class Application
 {
     public delegate void LogCallback(string condition, string stackTrace, LogType type);
     public static event LogCallback logMessageReceived;
-    public static event Action quitting;
     internal static void Raise(string c, string s, LogType t) => logMessageReceived?.Invoke(c, s, t);
-    public static bool isPlaying => true;
-    public static bool isEditor => false;
-    public static bool isBatchMode => true;
-    public static string version => "1.0";
-    public static string unityVersion => "2022.3.9f1";
-    public static string dataPath => AppContext.BaseDirectory;
-    public static string persistentDataPath => Path.Combine(AppContext.BaseDirectory, "persistent");
-    public static int targetFrameRate { get; set; } = -1;
-    public static void Quit(int exitCode = 0) => quitting?.Invoke();
 }
 
 public static class Resources
 {
-    // Every live object of the type: inactive ones, prefabs and assets included.
-    public static Object[] FindObjectsOfTypeAll(Type type) => Object.Live().Where(type.IsInstanceOfType).ToArray();
     public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Live().OfType<T>().ToArray();
-    public static T Load<T>(string path) where T : Object => null;
-    public static Object Load(string path) => null;
-    public static AsyncOperation UnloadUnusedAssets() => new();
 }
 
 public static class Screen
 {
     public static int width { get; set; } = 1920;
     public static int height { get; set; } = 1080;
-}
-public enum CursorLockMode { None, Locked, Confined }
-public static class Cursor
-{
-    public static CursorLockMode lockState { get; set; }
-    public static bool visible { get; set; } = true;
 }
 
 // The placeholder bundle is a text file listing asset paths; each listed path loads as a blank asset of the asked type.
@@ -369,16 +306,12 @@ public class AssetBundle : Object
         bundles.Add(b);
         return b;
     }
-    public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => bundles.Where(b => !b.destroyed).ToArray();
-    public string[] GetAllAssetNames() => paths.Select(p => p.ToLowerInvariant()).ToArray();
-    public bool Contains(string name) => Match(name) != null;
     string Match(string name)
     {
         const StringComparison ic = StringComparison.OrdinalIgnoreCase;
         return name == null ? null : paths.FirstOrDefault(p => string.Equals(p, name, ic) || string.Equals(Path.GetFileName(p), name, ic) || string.Equals(Path.GetFileNameWithoutExtension(p), name, ic));
     }
     public T LoadAsset<T>(string name) where T : Object => LoadAsset(name, typeof(T)) as T;
-    public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
     public Object LoadAsset(string name, Type type)
     {
         var path = Match(name);
@@ -401,13 +334,6 @@ public class AssetBundle : Object
             var c = prefab.AddComponent(type);
             if (name.Length > 1) type.GetField(name[1]).SetValue(c, asset);
         }
-    }
-    public T[] LoadAllAssets<T>() where T : Object => paths.Select(p => LoadAsset<T>(p)).Where(a => a != null).ToArray();
-    public void Unload(bool unloadAllLoadedObjects)
-    {
-        if (unloadAllLoadedObjects) foreach (var o in loadedAssets.Values) Engine.DestroyNow(o);
-        bundles.Remove(this);
-        MarkDestroyed();
     }
     internal static GameObject BlankPrefab(string name) => new(name, null, true);
     static Object Blank(Type type, string name, string ext)

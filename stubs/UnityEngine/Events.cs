@@ -4,7 +4,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Events;
 
-public delegate void UnityAction();
 public delegate void UnityAction<T0>(T0 arg0);
 public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 
@@ -12,17 +11,8 @@ public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 public abstract class UnityEventBase
 {
     [NonSerialized] internal readonly List<Delegate> calls = new();
-    public void RemoveAllListeners() => calls.Clear();
-    public int GetPersistentEventCount() => 0;
     internal void Add(Delegate d) { if (d != null) calls.Add(d); }
     internal void Remove(Delegate d) { int i = calls.LastIndexOf(d); if (i >= 0) calls.RemoveAt(i); }
-}
-[Serializable]
-public class UnityEvent : UnityEventBase
-{
-    public void AddListener(UnityAction call) => Add(call);
-    public void RemoveListener(UnityAction call) => Remove(call);
-    public void Invoke() { foreach (UnityAction c in calls.ToArray()) c(); }
 }
 [Serializable]
 public class UnityEvent<T0> : UnityEventBase
@@ -30,11 +20,4 @@ public class UnityEvent<T0> : UnityEventBase
     public void AddListener(UnityAction<T0> call) => Add(call);
     public void RemoveListener(UnityAction<T0> call) => Remove(call);
     public void Invoke(T0 arg0) { foreach (UnityAction<T0> c in calls.ToArray()) c(arg0); }
-}
-[Serializable]
-public class UnityEvent<T0, T1> : UnityEventBase
-{
-    public void AddListener(UnityAction<T0, T1> call) => Add(call);
-    public void RemoveListener(UnityAction<T0, T1> call) => Remove(call);
-    public void Invoke(T0 arg0, T1 arg1) { foreach (UnityAction<T0, T1> c in calls.ToArray()) c(arg0, arg1); }
 }

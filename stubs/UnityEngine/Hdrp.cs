@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 
 namespace UnityEngine.Rendering.HighDefinition;
 
-public enum LightUnit { Lumen, Candela, Lux, Nits, Ev100 }
+public enum LightUnit { Lux }
 
 public class HDAdditionalLightData : MonoBehaviour
 {
@@ -14,19 +14,12 @@ public class HDAdditionalLightData : MonoBehaviour
     // Like HDRP, the value is also written to the Light component.
     public void SetIntensity(float intensity) { m_Intensity = intensity; var l = GetComponent<Light>(); if (l != null) l.intensity = intensity; }
     public void SetIntensity(float intensity, LightUnit unit) { lightUnit = unit; SetIntensity(intensity); }
-    public bool affectsVolumetric { get; set; } = true;
     public float volumetricDimmer { get; set; } = 1;
-    public float lightDimmer { get; set; } = 1;
 }
 
 public sealed class Fog : VolumeComponent
 {
-    public BoolParameter enabled = new(false);
     public MinFloatParameter meanFreePath = new(400, 1);
-    public FloatParameter baseHeight = new(0);
-    public FloatParameter maximumHeight = new(50);
-    public ColorParameter albedo = new(Color.white);
-    public BoolParameter enableVolumetricFog = new(false);
 }
 
 public abstract class SkySettings : VolumeComponent
@@ -54,7 +47,6 @@ public class BuiltinSkyParameters
     public Matrix4x4 viewMatrix;
     public Vector4 screenSize;
     public CommandBuffer commandBuffer;
-    public Light sunLight;
     public SkySettings skySettings;
     public int frameIndex;
 }

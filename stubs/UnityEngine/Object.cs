@@ -8,20 +8,9 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine;
 
-public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
 public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-public enum FindObjectsSortMode { None, InstanceID }
-public enum FindObjectsInactive { Exclude, Include }
-public enum Space { World, Self }
 
 [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-[AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
-[AttributeUsage(AttributeTargets.Field, AllowMultiple = true)] public class HeaderAttribute : Attribute { public HeaderAttribute(string header) { } }
-[AttributeUsage(AttributeTargets.Field)] public class TooltipAttribute : Attribute { public TooltipAttribute(string tooltip) { } }
-[AttributeUsage(AttributeTargets.Field)] public class RangeAttribute : Attribute { public RangeAttribute(float min, float max) { } }
-[AttributeUsage(AttributeTargets.Field, AllowMultiple = true)] public class SpaceAttribute : Attribute { public SpaceAttribute(float height = 8) { } }
-[AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
-[AttributeUsage(AttributeTargets.Class)] public sealed class CreateAssetMenuAttribute : Attribute { public string menuName { get; set; } public string fileName { get; set; } public int order { get; set; } }
 [AttributeUsage(AttributeTargets.Class)] public class DefaultExecutionOrder : Attribute { public int order { get; } public DefaultExecutionOrder(int order) { this.order = order; } }
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
 public sealed class RequireComponent : Attribute
@@ -44,7 +33,6 @@ public class Object
         get => this is Component c && c.m_GameObject is not null ? c.m_GameObject.m_Name : m_Name ?? "";
         set { if (this is Component c && c.m_GameObject is not null) c.m_GameObject.m_Name = value; else m_Name = value; }
     }
-    public HideFlags hideFlags { get; set; }
     public int GetInstanceID() => id;
     public override int GetHashCode() => id;
     public override bool Equals(object other) => other is Object o ? this == o : other == null && !Alive(this);
@@ -71,10 +59,6 @@ public class Object
         if (Alive(g)) SceneManager.MoveToDdol(g.transform.root.m_GameObject);
     }
 
-    public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, null, null);
-    public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace = false) => Cloner.Clone(original, parent, instantiateInWorldSpace, null, null);
-    public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Clone(original, null, true, position, rotation);
-    public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Cloner.Clone(original, parent, true, position, rotation);
     public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false, null, null);
     public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays = false) where T : Object => (T)Cloner.Clone(original, parent, worldPositionStays, null, null);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloner.Clone(original, null, true, position, rotation);
@@ -87,13 +71,7 @@ public class Object
         _ => o is not Component && !o.isAsset
     });
     public static T FindObjectOfType<T>(bool includeInactive = false) where T : Object => (T)Find(typeof(T), includeInactive).FirstOrDefault();
-    public static Object FindObjectOfType(Type type, bool includeInactive = false) => Find(type, includeInactive).FirstOrDefault();
     public static T[] FindObjectsOfType<T>(bool includeInactive = false) where T : Object => Find(typeof(T), includeInactive).Cast<T>().ToArray();
-    public static Object[] FindObjectsOfType(Type type, bool includeInactive = false) => Find(type, includeInactive).ToArray();
-    public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive = FindObjectsInactive.Exclude) where T : Object => FindObjectOfType<T>(findObjectsInactive == FindObjectsInactive.Include);
-    public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive = FindObjectsInactive.Exclude) where T : Object => FindObjectOfType<T>(findObjectsInactive == FindObjectsInactive.Include);
-    public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>(false);
-    public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>(findObjectsInactive == FindObjectsInactive.Include);
 }
 
 public sealed class GameObject : Object
@@ -102,7 +80,6 @@ public sealed class GameObject : Object
     internal SceneData sceneData;
     internal bool live, m_Active = true;
 
-    public GameObject() : this("New Game Object") { }
     public GameObject(string name) : this(name, SceneManager.Active, false) { }
     public GameObject(string name, params Type[] components) : this(name) { foreach (var t in components) AddComponent(t); }
     // A null scene makes a detached object: a prefab asset, or a copy being built.
@@ -115,17 +92,14 @@ public sealed class GameObject : Object
     }
 
     public Transform transform => (Transform)comps[0];
-    public GameObject gameObject => this;
     public int layer { get; set; }
     public string tag { get; set; } = "Untagged";
     public bool isStatic { get; set; }
-    public bool activeSelf => m_Active;
     // Prefab assets are in no scene, so they count as inactive, as in Unity.
     public bool activeInHierarchy => m_Active && (transform.parentT is null ? sceneData is { loaded: true } : transform.parentT.m_GameObject.activeInHierarchy);
     internal SceneData RootScene => transform.root.m_GameObject.sceneData;
     internal bool InLoadedScene => RootScene is { loaded: true };
     public Scene scene => new(RootScene?.handle ?? 0);
-    public bool CompareTag(string tag) => this.tag == tag;
     public void SetActive(bool value) { if (m_Active == value || destroyed) return; m_Active = value; Engine.Refresh(this); }
 
     public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -158,9 +132,7 @@ public sealed class GameObject : Object
 
     public T GetComponent<T>() { foreach (var c in comps) if (c is T t) return t; return default; }
     public Component GetComponent(Type type) => comps.FirstOrDefault(type.IsInstanceOfType);
-    public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
     public T[] GetComponents<T>() => comps.OfType<T>().ToArray();
-    public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(comps.OfType<T>()); }
     internal IEnumerable<Component> Walk(bool inactive)
     {
         if (!inactive && !activeInHierarchy) yield break;
@@ -174,7 +146,6 @@ public sealed class GameObject : Object
     }
     public T GetComponentInChildren<T>(bool includeInactive = false) => Walk(includeInactive).OfType<T>().FirstOrDefault();
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => Walk(includeInactive).OfType<T>().ToArray();
-    public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => Walk(includeInactive).Where(type.IsInstanceOfType).ToArray();
     public T GetComponentInParent<T>(bool includeInactive = false) => Up(includeInactive).OfType<T>().FirstOrDefault();
     public T[] GetComponentsInParent<T>(bool includeInactive = false) => Up(includeInactive).OfType<T>().ToArray();
 
@@ -194,9 +165,6 @@ public sealed class GameObject : Object
             }
         return null;
     }
-    public static GameObject FindWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
-    public static GameObject FindGameObjectWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
-    public static GameObject[] FindGameObjectsWithTag(string tag) => FindObjectsOfType<GameObject>().Where(g => g.tag == tag).ToArray();
 
     public static GameObject CreatePrimitive(PrimitiveType type)
     {
@@ -222,16 +190,10 @@ public class Component : Object
     internal int order;
     public GameObject gameObject => m_GameObject;
     public Transform transform => m_GameObject?.transform;
-    public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
-    public bool CompareTag(string tag) => m_GameObject.CompareTag(tag);
     public T GetComponent<T>() => m_GameObject.GetComponent<T>();
-    public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
-    public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
     public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
-    public void GetComponents<T>(List<T> results) => m_GameObject.GetComponents(results);
     public T GetComponentInChildren<T>(bool includeInactive = false) => m_GameObject.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
-    public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => m_GameObject.GetComponentsInChildren(type, includeInactive);
     public T GetComponentInParent<T>(bool includeInactive = false) => m_GameObject.GetComponentInParent<T>(includeInactive);
     public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_GameObject.GetComponentsInParent<T>(includeInactive);
 }
@@ -244,17 +206,7 @@ public class Behaviour : Component
 
 public class MonoBehaviour : Behaviour
 {
-    public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine, null);
-    public Coroutine StartCoroutine(string methodName) => StartCoroutine((IEnumerator)Engine.Msg(GetType(), methodName)?.Invoke(this, null));
-    public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-    public void StopCoroutine(IEnumerator routine) { foreach (var c in Engine.coroutines) if (c.owner == this && c.root == routine) c.done = true; }
-    public void StopAllCoroutines() { foreach (var c in Engine.coroutines) if (c.owner == this && c.invoke == null) c.done = true; }
-    public void Invoke(string methodName, float time) => Engine.StartCoroutine(this, Engine.InvokeRoutine(this, methodName, time, -1), methodName);
-    public void InvokeRepeating(string methodName, float time, float repeatRate) => Engine.StartCoroutine(this, Engine.InvokeRoutine(this, methodName, time, repeatRate), methodName);
-    public void CancelInvoke() { foreach (var c in Engine.coroutines) if (c.owner == this && c.invoke != null) c.done = true; }
-    public void CancelInvoke(string methodName) { foreach (var c in Engine.coroutines) if (c.owner == this && c.invoke == methodName) c.done = true; }
-    public bool IsInvoking(string methodName) => Engine.coroutines.Any(c => c.owner == this && !c.done && c.invoke == methodName);
-    public static void print(object message) => Debug.Log(message);
+    public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
 }
 
 public class ScriptableObject : Object
@@ -294,7 +246,7 @@ static class Cloner
 
     static GameObject Structure(GameObject src, Dictionary<Object, Object> map)
     {
-        var g = new GameObject(src.m_Name, null, false) { layer = src.layer, tag = src.tag, isStatic = src.isStatic, m_Active = src.m_Active, hideFlags = src.hideFlags };
+        var g = new GameObject(src.m_Name, null, false) { layer = src.layer, tag = src.tag, isStatic = src.isStatic, m_Active = src.m_Active };
         if (src.transform is RectTransform) g.UseRect();
         Transform st = src.transform, t = g.transform;
         t.lp = st.lp; t.lr = st.lr; t.ls = st.ls;

@@ -5,15 +5,7 @@ namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
     [System.Flags] public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
-    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
-    [System.Flags]
-    public enum RigidbodyConstraints
-    {
-        None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16,
-        FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126
-    }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
+    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1 }
 
     public struct LayerMask
     {
@@ -25,18 +17,7 @@ namespace UnityEngine
             names[0] = "Default"; names[1] = "TransparentFX"; names[2] = "Ignore Raycast"; names[3] = "Player";
             names[4] = "Water"; names[5] = "UI"; names[8] = "Room"; names[22] = "ScanNode";
         }
-        int mask;
-        public int value { get => mask; set => mask = value; }
-        public static implicit operator int(LayerMask m) => m.mask;
-        public static implicit operator LayerMask(int v) => new LayerMask { mask = v };
         public static int NameToLayer(string layerName) => System.Array.IndexOf(names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] ?? "" : "";
-        public static int GetMask(params string[] layerNames)
-        {
-            int m = 0;
-            foreach (var n in layerNames) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; }
-            return m;
-        }
     }
 
     public struct RaycastHit
@@ -47,33 +28,20 @@ namespace UnityEngine
         public float distance { get; set; }
         public Vector3 barycentricCoordinate { get; set; }
         internal int m_Tri;
-        public int triangleIndex => m_Collider is MeshCollider ? m_Tri : -1;
         public Collider collider => m_Collider;
         public Transform transform => m_Collider != null ? m_Collider.transform : null;
-        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
     }
 
     // No dynamics run: the body keeps the state it is given; pose writes go to the transform.
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
         public float mass { get; set; } = 1f;
-        public float drag { get; set; }
-        public float angularDrag { get; set; } = 0.05f;
-        public bool detectCollisions { get; set; } = true;
-        public RigidbodyConstraints constraints { get; set; }
-        public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
         public Vector3 centerOfMass { get; set; }
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        bool sleeping;
-        public void MovePosition(Vector3 position) => transform.position = position;
-        public void MoveRotation(Quaternion rot) => transform.rotation = rot;
         // Applied to velocity at once as one fixed step would; kinematic bodies ignore forces.
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
@@ -86,32 +54,20 @@ namespace UnityEngine
                 ForceMode.Impulse => force / m,
                 _ => force
             };
-            sleeping = false;
         }
-        public void Sleep() => sleeping = true;
-        public void WakeUp() => sleeping = false;
-        public bool IsSleeping() => sleeping;
     }
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
+        public const int DefaultRaycastLayers = -5, AllLayers = -1;
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool autoSyncTransforms { get; set; }
         // Queries read transforms live, so there is nothing to sync.
         public static void SyncTransforms() { }
 
         static readonly bool[] ignoreLayers = new bool[32 * 32];
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
-        { ignoreLayers[layer1 * 32 + layer2] = ignore; ignoreLayers[layer2 * 32 + layer1] = ignore; }
         public static bool GetIgnoreLayerCollision(int layer1, int layer2) => ignoreLayers[layer1 * 32 + layer2];
         static readonly HashSet<(Collider, Collider)> ignorePairs = new HashSet<(Collider, Collider)>();
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
-        {
-            if (ignore) { ignorePairs.Add((collider1, collider2)); ignorePairs.Add((collider2, collider1)); }
-            else { ignorePairs.Remove((collider1, collider2)); ignorePairs.Remove((collider2, collider1)); }
-        }
         public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => ignorePairs.Contains((collider1, collider2));
 
         const float Inf = float.PositiveInfinity;
@@ -160,18 +116,10 @@ namespace UnityEngine
 
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global)
             => First(origin, origin, radius, direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global)
-            => First(ray.origin, ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global)
             => Query.Cast(origin, origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, null).ToArray();
-        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global)
-            => SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global)
             => Fill(Query.Cast(origin, origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, null), results);
-        public static int SphereCastNonAlloc(Ray ray, float radius, RaycastHit[] results, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global)
-            => SphereCastNonAlloc(ray.origin, radius, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global)
-            => First(point1, point2, radius, direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
         public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global)
             => Fill(Query.Cast(point1, point2, radius, direction, maxDistance, layerMask, queryTriggerInteraction, null), results);
 

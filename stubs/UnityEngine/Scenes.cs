@@ -7,8 +7,6 @@ using UnityEngine.Events;
 namespace UnityEngine.SceneManagement;
 
 public enum LoadSceneMode { Single, Additive }
-public enum UnloadSceneOptions { None, UnloadAllEmbeddedSceneObjects }
-public struct LoadSceneParameters { public LoadSceneMode loadSceneMode; public LoadSceneParameters(LoadSceneMode mode) { loadSceneMode = mode; } }
 
 internal sealed class SceneData
 {
@@ -26,16 +24,9 @@ public struct Scene : IEquatable<Scene>
     internal SceneData Data => SceneManager.Get(m_Handle);
     public int handle => m_Handle;
     public string name => Data?.name;
-    public string path => Data == null ? "" : "Assets/Scenes/" + Data.name + ".unity";
     public bool isLoaded => Data is { loaded: true };
-    public int buildIndex => -1;
-    public bool isDirty => false;
-    public int rootCount => Data?.roots.Count ?? 0;
     public bool IsValid() => Data is { gone: false };
     public GameObject[] GetRootGameObjects() => Data?.roots.Where(g => !g.destroyed).ToArray() ?? Array.Empty<GameObject>();
-    public void GetRootGameObjects(List<GameObject> rootGameObjects) { rootGameObjects.Clear(); rootGameObjects.AddRange(GetRootGameObjects()); }
-    public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
-    public static bool operator !=(Scene a, Scene b) => a.m_Handle != b.m_Handle;
     public bool Equals(Scene o) => m_Handle == o.m_Handle;
     public override bool Equals(object o) => o is Scene s && Equals(s);
     public override int GetHashCode() => m_Handle;
@@ -81,9 +72,6 @@ public static class SceneManager
     }
 
     public static int sceneCount => loaded.Count;
-    public static int loadedSceneCount => loaded.Count;
-    public static int sceneCountInBuildSettings => 0;
-    public static Scene GetActiveScene() => new(Active.handle);
     public static bool SetActiveScene(Scene scene)
     {
         var d = scene.Data;
@@ -98,7 +86,6 @@ public static class SceneManager
     }
     public static Scene GetSceneAt(int index) => new(loaded[index].handle);
     public static Scene GetSceneByName(string name) => new(loaded.FirstOrDefault(s => s.name == name)?.handle ?? 0);
-    public static Scene CreateScene(string sceneName) { var d = Make(sceneName); loaded.Add(d); return new(d.handle); }
     public static void MoveGameObjectToScene(GameObject go, Scene scene)
     {
         var d = scene.Data;
@@ -122,10 +109,7 @@ public static class SceneManager
         Unity.Netcode.NetworkManager.SceneLoaded(d);
         Raise(sceneLoaded, scene, mode);
     }
-    public static void LoadScene(string sceneName, LoadSceneParameters parameters) => LoadScene(sceneName, parameters.loadSceneMode);
-    public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) { LoadScene(sceneName, mode); return new AsyncOperation(); }
     public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
-    public static AsyncOperation UnloadSceneAsync(Scene scene, UnloadSceneOptions options) => UnloadSceneAsync(scene);
     public static AsyncOperation UnloadSceneAsync(Scene scene)
     {
         var d = scene.Data;

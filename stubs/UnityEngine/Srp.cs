@@ -6,9 +6,7 @@ using System.Reflection;
 
 namespace UnityEngine.Rendering;
 
-public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-public enum IndexFormat { UInt16, UInt32 }
-public enum TextureDimension { Unknown = -1, None = 0, Any = 1, Tex2D = 2, Tex3D = 3, Cube = 4, Tex2DArray = 5, CubeArray = 6 }
+public enum IndexFormat { UInt32 }
 
 public static class RenderPipelineManager
 {
@@ -24,7 +22,6 @@ public static class RenderPipelineManager
 public struct ScriptableRenderContext
 {
     public void ExecuteCommandBuffer(CommandBuffer commandBuffer) { }
-    public void Submit() { }
 }
 
 public class CommandBuffer : IDisposable
@@ -32,13 +29,9 @@ public class CommandBuffer : IDisposable
     public string name { get; set; } = "";
     // Stand-in only: one line per recorded draw.
     public readonly List<string> Draws = new();
-    public void Clear() => Draws.Clear();
-    public void Release() { }
     public void Dispose() { }
     public void DrawProcedural(Matrix4x4 matrix, Material material, int shaderPass, MeshTopology topology, int vertexCount, int instanceCount = 1, MaterialPropertyBlock properties = null) =>
         Draws.Add($"DrawProcedural {material?.name} pass={shaderPass} vertices={vertexCount}");
-    public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex = 0, int shaderPass = -1, MaterialPropertyBlock properties = null) =>
-        Draws.Add($"DrawMesh {mesh?.name} {material?.name} pass={shaderPass}");
 }
 
 public static class CoreUtils
@@ -55,7 +48,6 @@ public class Volume : MonoBehaviour
     [SerializeField] float m_Priority;
     public float priority { get => m_Priority; set => m_Priority = value; }
     public float weight = 1f;
-    public float blendDistance;
     public VolumeProfile sharedProfile;
     [NonSerialized] VolumeProfile m_InternalProfile;
     public VolumeProfile profile
@@ -94,9 +86,6 @@ public sealed class VolumeProfile : ScriptableObject
         components.Add(c); isDirty = true;
         return c;
     }
-    public void Remove<T>() where T : VolumeComponent => Remove(typeof(T));
-    public void Remove(Type type) => components.RemoveAll(c => c.GetType() == type);
-    public bool Has<T>() where T : VolumeComponent => Has(typeof(T));
     public bool Has(Type type) => components.Any(c => c != null && c.GetType() == type);
     public bool TryGet<T>(out T component) where T : VolumeComponent => TryGet(typeof(T), out component);
     public bool TryGet<T>(Type type, out T component) where T : VolumeComponent
@@ -126,14 +115,11 @@ public abstract class VolumeParameter
 public class VolumeParameter<T> : VolumeParameter
 {
     [SerializeField] protected T m_Value;
-    public VolumeParameter() { }
     protected VolumeParameter(T value, bool overrideState) { m_Value = value; m_OverrideState = overrideState; }
     public virtual T value { get => m_Value; set => m_Value = value; }
     public void Override(T x) { overrideState = true; value = x; }
-    public static implicit operator T(VolumeParameter<T> prop) => prop.m_Value;
     public override string ToString() => $"{value} ({overrideState})";
 }
-[Serializable] public class BoolParameter : VolumeParameter<bool> { public BoolParameter(bool value, bool overrideState = false) : base(value, overrideState) { } }
 [Serializable] public class FloatParameter : VolumeParameter<float> { public FloatParameter(float value, bool overrideState = false) : base(value, overrideState) { } }
 [Serializable]
 public class MinFloatParameter : FloatParameter
@@ -149,5 +135,4 @@ public class ClampedFloatParameter : FloatParameter
     public ClampedFloatParameter(float value, float min, float max, bool overrideState = false) : base(value, overrideState) { this.min = min; this.max = max; }
     public override float value { get => m_Value; set => m_Value = Mathf.Clamp(value, min, max); }
 }
-[Serializable] public class ColorParameter : VolumeParameter<Color> { public ColorParameter(Color value, bool overrideState = false) : base(value, overrideState) { } }
 [Serializable] public class TextureParameter : VolumeParameter<Texture> { public TextureParameter(Texture value, bool overrideState = false) : base(value, overrideState) { } }

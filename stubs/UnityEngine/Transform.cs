@@ -23,9 +23,7 @@ public class Transform : Component, IEnumerable
     public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
     public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
     public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-    public bool hasChanged { get; set; }
     public Matrix4x4 localToWorldMatrix => parentT is null ? Matrix4x4.TRS(lp, lr, ls) : parentT.localToWorldMatrix * Matrix4x4.TRS(lp, lr, ls);
-    public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
     public Vector3 TransformPoint(Vector3 p) { p = lp + lr * Vector3.Scale(ls, p); return parentT is null ? p : parentT.TransformPoint(p); }
     public Vector3 InverseTransformPoint(Vector3 p)
@@ -33,41 +31,9 @@ public class Transform : Component, IEnumerable
         if (parentT is not null) p = parentT.InverseTransformPoint(p);
         return Div(Quaternion.Inverse(lr) * (p - lp), ls);
     }
-    public Vector3 TransformDirection(Vector3 d) => rotation * d;
-    public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-    public Vector3 TransformVector(Vector3 v) { v = lr * Vector3.Scale(ls, v); return parentT is null ? v : parentT.TransformVector(v); }
-    public Vector3 InverseTransformVector(Vector3 v)
-    {
-        if (parentT is not null) v = parentT.InverseTransformVector(v);
-        return Div(Quaternion.Inverse(lr) * v, ls);
-    }
     static Vector3 Div(Vector3 v, Vector3 s) => new(s.x == 0 ? 0 : v.x / s.x, s.y == 0 ? 0 : v.y / s.y, s.z == 0 ? 0 : v.z / s.z);
 
     public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-    public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { lp = localPosition; lr = localRotation; }
-    public void Translate(Vector3 translation, Space relativeTo = Space.Self) => position += relativeTo == Space.World ? translation : TransformDirection(translation);
-    public void Translate(float x, float y, float z, Space relativeTo = Space.Self) => Translate(new Vector3(x, y, z), relativeTo);
-    public void Translate(Vector3 translation, Transform relativeTo) => position += relativeTo is null ? translation : relativeTo.TransformDirection(translation);
-    public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
-    {
-        var q = Quaternion.Euler(eulers);
-        if (relativeTo == Space.Self) lr = lr * q; else rotation = q * rotation;
-    }
-    public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo = Space.Self) => Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
-    public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
-    {
-        if (relativeTo == Space.Self) lr = lr * Quaternion.AngleAxis(angle, axis); else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-    }
-    public void RotateAround(Vector3 point, Vector3 axis, float angle)
-    {
-        var q = Quaternion.AngleAxis(angle, axis);
-        position = point + q * (position - point);
-        rotation = q * rotation;
-    }
-    public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-    public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
-    public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-    public void LookAt(Vector3 worldPosition, Vector3 worldUp) { var d = worldPosition - position; if (d != Vector3.zero) rotation = Quaternion.LookRotation(d, worldUp); }
 
     public Transform parent { get => parentT; set => SetParent(value, true); }
     public void SetParent(Transform p) => SetParent(p, true);
@@ -102,17 +68,6 @@ public class Transform : Component, IEnumerable
         }
         return t;
     }
-    List<Transform> Siblings => parentT?.children ?? m_GameObject.RootScene?.roots.ConvertAll(r => r.transform) ?? new List<Transform> { this };
-    public int GetSiblingIndex() => Siblings.IndexOf(this);
-    public void SetSiblingIndex(int index)
-    {
-        if (parentT is null) return;
-        parentT.children.Remove(this);
-        parentT.children.Insert(Mathf.Clamp(index, 0, parentT.children.Count), this);
-    }
-    public void SetAsFirstSibling() => SetSiblingIndex(0);
-    public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-    public void DetachChildren() { foreach (var c in children.ToArray()) c.SetParent(null, true); }
     public IEnumerator GetEnumerator() { for (int i = 0; i < children.Count; i++) yield return children[i]; }
 }
 
