@@ -1,7 +1,6 @@
 // Stand-in for the Unity engine (UnityEngine): audio sources and clips, particle systems, animators; plain state holders.
 using System;
 using System.Collections.Generic;
-using UnityEngine.Audio;
 
 namespace UnityEngine;
 

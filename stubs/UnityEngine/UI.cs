@@ -1,6 +1,4 @@
 // Stand-in for the Unity engine (UnityEngine.UI): graphics and widgets holding their state.
-using UnityEngine.Events;
-
 namespace UnityEngine.UI;
 
 [RequireComponent(typeof(RectTransform))]
