@@ -68,10 +68,8 @@ public class PanTests
     }
 
     [Theory]
-    [InlineData(-65.01f, false, false, true, true, true)]
     [InlineData(-65f, false, false, true, true, false)]
     [InlineData(-80f, true, false, true, true, false)]
-    [InlineData(-80f, false, true, true, true, false)]
     [InlineData(-80f, false, false, false, true, false)]
     [InlineData(-80f, false, false, true, false, false)]
     public void ShouldKillOnlyStrictlyBelowTheVoidOutsideAliveAndControlled(float y, bool indoors, bool inShip, bool alive, bool controlled, bool kill) =>

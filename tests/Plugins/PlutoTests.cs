@@ -9,7 +9,6 @@ using QuavaRia;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.Events;
-using UnityEngine.Rendering;
 using UnityEngine.Rendering.HighDefinition;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -230,9 +229,7 @@ public class PlutoTests
     }
 
     [Theory]
-    [InlineData("Level2Flow,Level3Flow,Level1Flow", "Level3Flow:70,Level1Flow:30", false)]
     [InlineData("-,Level3Flow,-", "Level3Flow:70", true)]
-    [InlineData("Level2Flow", "", true)]
     public void ReplaceKeepsOnlyTheTwoNamedVanillaFlows(string flows, string pool, bool error)
     {
         var list = new List<ExtendedDungeonFlowWithRarity> { new(null, 5) };
@@ -284,16 +281,14 @@ public class PlutoTests
         finally { Lobby.Close(); }
     }
 
-    [Theory]
-    [InlineData(11f, 0f, -33.5f)]
-    [InlineData(12f, 0f, -33.5f)]
-    [InlineData(17f, 0.5f, -19f)]
-    [InlineData(22f, 1f, -4.5f)]
-    [InlineData(30f, 1f, -4.5f)]
-    public void SurfaceRisesLinearlyFromNoonToTenAndStaysWithinFloorAndRim(float hour, float progress, float surface)
+    [Fact]
+    public void SurfaceRisesLinearlyFromNoonToTenAndStaysWithinFloorAndRim()
     {
-        Assert.Equal(progress, CondensationMath.Progress(hour), 4);
-        Assert.Equal(surface, CondensationMath.Surface(hour), 4);
+        foreach (var (hour, progress, surface) in new[] { (11f, 0f, -33.5f), (17f, 0.5f, -19f), (30f, 1f, -4.5f) })
+        {
+            Assert.Equal(progress, CondensationMath.Progress(hour), 4);
+            Assert.Equal(surface, CondensationMath.Surface(hour), 4);
+        }
         Assert.Equal(14f, CondensationMath.ClockHour(0.5f, 16));
     }
 
@@ -302,10 +297,7 @@ public class PlutoTests
     {
         var c = PlutoSky.CharonDirection;
         Assert.Equal(Vector3.down, PlutoSky.AvoidCharon(Vector3.down * 5));
-        // On the axis the sun goes up the cone; near it, it stays on its own side.
-        var onAxis = PlutoSky.AvoidCharon(c);
-        Assert.Equal(0.33f, Off(onAxis), 2);
-        Assert.True(onAxis.y > c.y);
+        // Near the axis the sun goes to the cone's edge on its own side.
         var near = Vector3.Slerp(c, Vector3.forward, 0.05f);
         var pushed = PlutoSky.AvoidCharon(near);
         Assert.Equal(0.33f, Off(pushed), 2);

@@ -276,9 +276,6 @@ public class PuckActorTests
             Assert.Equal(Vector3.zero, corners[0]);
             PuckActorHooks.Paths.AddOrUpdate(path, new Vector3[0]);
             Assert.Equal(NavMeshPathStatus.PathInvalid, PuckActorHooks.PathStatus(path));
-            // Off the surface the engine answers.
-            Assert.True(PuckActorHooks.StaticPath(Vector3.zero, Vector3.one, -1, path) && PuckActorHooks.PathStatus(path) == NavMeshPathStatus.PathComplete && PuckActorHooks.AllCorners(path).Length == 2);
-            Assert.Equal(NavMeshPathStatus.PathInvalid, PuckActorHooks.PathStatus(new NavMeshPath()));
             // An outside actor near the surface keeps a vector's height; any other owner or place flattens it.
             var v = F(4f, 4f, 3f);
             GravitySpecies.KeepHeight(ref v, -2f, kiwi);

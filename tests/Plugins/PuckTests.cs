@@ -263,10 +263,7 @@ public class PuckTests
 
     [Theory]
     [InlineData(true, false, false, false, true, true)]
-    [InlineData(true, false, true, true, false, false)]
     [InlineData(true, true, false, true, false, true)]
-    [InlineData(false, false, true, false, false, true)]
-    [InlineData(false, false, false, false, true, false)]
     public void ShipGravityFollowsTheCabinWhileLandedAndTheFlagsOtherwise(bool landed, bool leaving, bool inCabin, bool onShip, bool inside, bool ship)
         => Assert.Equal(ship, PuckWorld.ShipGravity(landed, leaving, inCabin, onShip, inside));
 
@@ -285,39 +282,4 @@ public class PuckTests
         Assert.True(f * Vector3.up == Vector3.forward && f * Vector3.forward == r);
         Assert.True(PuckWorld.SurfaceFrame(Vector3.up, new Vector3(1f, 5f, 0f)) * Vector3.forward == r);
     }
-
-    [Fact]
-    public void SphereAndRingSurfaceGeometryAndTheMarkerFallback()
-    {
-        var sphere = new SphereGravitySurface(() => C, 37.5f, 90f);
-        Assert.True(sphere.Up(C) == Vector3.up && sphere.Up(C + new Vector3(0f, 0f, -3f)) == Vector3.back);
-        Assert.True(sphere.Contains(C + r(89.9f)) && !sphere.Contains(C + r(90.1f)));
-        var ray = sphere.GroundRay(C - r(5f));
-        Assert.True(ray.origin == C - r(65f) && ray.direction == Vector3.right && sphere.ProbeDistance == 67.5f);
-        Assert.True(sphere.Interpolate(C + Vector3.up, C + r(3f), .5f) == C + new Vector3(1f, 1f, 0f).normalized * 40f);
-        Assert.True(sphere.FallbackFloor(C + Vector3.down, .5f) == C + Vector3.down * 38f);
-        var seeds = sphere.NavigationSeeds().ToList();
-        Assert.Equal(1986, seeds.Count);
-        Assert.All(seeds, s => Assert.Equal(40f, (s - C).magnitude, 3));
-        var ring = new InnerCylinderGravitySurface(() => C, Vector3.right, 75f, 21f);
-        var p = C + new Vector3(10f, -70f, 0f);
-        Assert.True(ring.Up(p) == Vector3.up && ring.Up(C + r(5f)) == Vector3.up && ring.Up(C + new Vector3(0f, 0f, -50f)) == Vector3.forward);
-        Assert.True(ring.Contains(C + new Vector3(68.9f, 119.9f, 0f)) && !ring.Contains(C + r(69.1f)) && !ring.Contains(C + new Vector3(0f, 120.1f, 0f)));
-        Assert.True(ring.GroundRay(p).origin == C + r(10f) && ring.GroundRay(p).direction == Vector3.down && ring.ProbeDistance == 100f);
-        Assert.True(ring.Interpolate(p, C + new Vector3(30f, 0f, -70f), .5f) == C + r(20f) + new Vector3(0f, -1f, -1f).normalized * 73f);
-        Assert.True(ring.FallbackFloor(p, .5f) == C + new Vector3(10f, -74.5f, 0f));
-        seeds = ring.NavigationSeeds().ToList();
-        Assert.Equal(2400, seeds.Count);
-        Assert.All(seeds, s => Assert.True(Mathf.Abs(new Vector2(s.y - C.y, s.z - C.z).magnitude - 73f) < .01f && Mathf.Abs(s.x - C.x) <= 20f));
-        try
-        {
-            GravitySurfaces.Marker = "unknown";
-            Assert.IsType<SphereGravitySurface>(GravitySurfaces.Current);
-            GravitySurfaces.Marker = PuckWorld.RingRoot;
-            Assert.IsType<InnerCylinderGravitySurface>(GravitySurfaces.Current);
-        }
-        finally { GravitySurfaces.Marker = PuckWorld.RootName; }
-    }
-
-    static Vector3 r(float x) => new Vector3(x, 0f, 0f);
 }

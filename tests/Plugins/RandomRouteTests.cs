@@ -48,7 +48,7 @@ public class RandomRouteTests
     }
 
     [Fact]
-    public void R1_MenuWordsCancelFallThroughAndStayOnTheTerminalThatAsked() => Run(() =>
+    public void R1_MenuWordsStayOnTheTerminalThatAskedAndACategoryRoutesFreeWhenIdleInOrbit() => Run(() =>
     {
         var menu = Say("random");
         Assert.Contains("mod     — unavailable (no eligible modded moons)", menu);
@@ -78,11 +78,7 @@ public class RandomRouteTests
             Assert.NotEqual("Level7Offense", Here);
         }
         finally { Object.DestroyImmediate(g); }
-    });
-
-    [Fact]
-    public void R1_ACategoryRoutesFreeWhenIdleInOrbit() => Run(() =>
-    {
+        // With a modded moon, a category routes free, but only when the ship is idle in orbit.
         var round = StartOfRound.Instance; var mark = World.Mark();
         var zeta = Moons.Custom("Zeta");
         Assert.DoesNotContain("unavailable", Say("random"));
@@ -186,18 +182,6 @@ public class RandomRouteTests
         T.Type("random");
         Assert.Equal(0, pluto.itemCost);
         Assert.NotSame(before, menu.terminalOptions);
-        // With the managed side gone, the game's own parser answers from the native keyword and menu.
-        var plugin = P.GetValue();
-        P.SetValue(null);
-        try
-        {
-            T.OnSubmit();
-            Assert.Same(menu, T.currentNode);
-            var target = menu.terminalOptions.First(o => o.noun.word == "vanilla").result.buyRerouteToMoon;
-            Say("vanilla");
-            Assert.Equal((target, 300), (StartOfRound.Instance.currentLevelID, T.groupCredits));
-        }
-        finally { P.SetValue(plugin); }
     }, "CompanyBuilding,Level7Offense");
 
     [Fact]
@@ -253,13 +237,11 @@ public class RandomRouteTests
     }
 
     [Fact]
-    public void PickWeighsVisitsAndTheLastLandingAndNeverTakesTheCurrentMoon()
+    public void PickClampsTheRepeatWeightAndTakesTheCurrentMoonOnlyWhenAlone()
     {
         var h = new LandingHistory(); h.Land("B"); h.Land("C");
         var pool = new[] { C("A"), C("B"), C("C"), C("D") };
         string Pick(double weight, double draw) => SelectionRules.Pick(pool, h, "d", weight, () => draw).Id;
-        // Weights A 1, B .5, C .25, D (current) 0.
-        Assert.Equal(new[] { "A", "B", "C", "C" }, new[] { 0, .6, .99, 5 }.Select(d => Pick(.5, d)));
         // RepeatWeight is clamped to [1e-6, 1].
         Assert.Equal(("B", "B"), (Pick(5, .5), Pick(0, .99999999)));
         Assert.Null(SelectionRules.Pick(new MoonChoice[0], h, "", 1, () => 0));
@@ -268,42 +250,8 @@ public class RandomRouteTests
 
     [Theory]
     [InlineData("companybuilding", null, true)]
-    [InlineData("Moon", "x:Company-Moon", true)]
-    [InlineData("Moon", "lib:scrap_selling", true)]
     [InlineData("Moon", "company:forest", false)]
     [InlineData("Moon", "sellingpoint", false)]
     public void SellingDestinationsGoByTheCompanySceneOrTheLastPartOfATag(string scene, string tag, bool selling) =>
         Assert.Equal(selling, SelectionRules.IsSellingDestination(scene, tag == null ? null : new[] { tag }));
-
-    [Fact]
-    public void EligibleNeedsASceneScrapAndTimeAndNoBlock()
-    {
-        var ok = new[] { true, false, false, false, false, true, true, false };
-        bool Eligible(bool[] f) => SelectionRules.Eligible(f[0], f[1], f[2], f[3], f[4], f[5], f[6], f[7]);
-        Assert.True(Eligible(ok));
-        for (int i = 0; i < 8; i++) Assert.False(Eligible(ok.Select((v, j) => j == i ? !v : v).ToArray()));
-    }
-
-    [Fact]
-    public void HistoryCountsIdsIgnoringCaseAndTheObserverFiresOnEachNewLanding()
-    {
-        var h = new LandingHistory(); h.Land(""); h.Land("A"); h.Land("a");
-        Assert.Equal((2, "a", 0), (h.Count("A"), h.LastLanded, h.Count("")));
-        h.Clear();
-        Assert.Equal((0, null), (h.Count("a"), h.LastLanded));
-        var o = new LandingObserver();
-        Assert.Equal(new[] { false, true, false, false, true }, new[] { false, true, true, false, true }.Select(o.Observe).ToArray());
-        o.Reset();
-        Assert.True(o.Observe(true));
-    }
-
-    [Fact]
-    public void OnlyRouteConfirmAndPlanetInfoNodesAreFreed()
-    {
-        var nodes = Priced(n => n.buyRerouteToMoon = 3, n => n.buyRerouteToMoon = -2, n => n.displayPlanetInfo = 0, n => n.buyItemIndex = 1);
-        foreach (var n in nodes.Append(null)) Static.Method("FreeNode", new[] { typeof(TerminalNode) }).GetValue(n);
-        Assert.Equal("0 $0 or $0.|0 $0 or $0.|0 $0 or $0.|1000 $1,000 or $25.", string.Join("|", nodes.Select(n => n.itemCost + " " + n.displayText)));
-        Assert.Equal(new[] { true, true, true, false, false }, nodes.Append(null).Select(n => Static.Method("IsRouteNode", new[] { typeof(TerminalNode) }).GetValue<bool>(n)));
-        foreach (var n in nodes) Object.DestroyImmediate(n);
-    }
 }

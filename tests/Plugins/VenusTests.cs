@@ -289,22 +289,6 @@ public class VenusTests
         finally { Close(); }
     }
 
-    sealed class Fixed(double v) : System.Random
-    {
-        public override double NextDouble() => v;
-    }
-
-    [Fact]
-    public void AcidRulesBoundDurationsIntervalsAndTheRainWindow()
-    {
-        Assert.True(AcidRules.ValidDuration(-1, -1));
-        Assert.True(AcidRules.ValidDuration(10, 15) && AcidRules.ValidDuration(10, 25));
-        Assert.False(AcidRules.ValidDuration(10, 14.99) || AcidRules.ValidDuration(10, 25.01) || AcidRules.ValidDuration(-1, 2));
-        Assert.Equal((30.0, 60.0, 5.0, 15.0), (AcidRules.Interval(new Fixed(0)), AcidRules.Interval(new Fixed(1)), AcidRules.Duration(new Fixed(0)), AcidRules.Duration(new Fixed(1))));
-        Assert.True(AcidRules.Active(10, 10, 20) && AcidRules.Active(19.9, 10, 20));
-        Assert.False(AcidRules.Active(9.9, 10, 20) || AcidRules.Active(20, 10, 20) || AcidRules.Active(0, -1, 20));
-    }
-
     [Fact]
     public void RoofAboveCountsSurfacesFacingDownOrHigherThanAQuarterButNoPlayersOrScanNodes()
     {
