@@ -19,7 +19,6 @@ public class PlutoTests
 {
     const string Attached = "Attached condensation controller to 134340-Pluto; 7 terrain-resting ice chunks found.", Loaded = "Pluto scene loaded; locating condensation geometry.";
     const string Ice = "Pluto condensation/Floating ice chunks/Ice ", Done = "10 PM: condensate at rim height; ice field fully raised.";
-    const string BuiltIn = "DrawProcedural HDRISky pass=1 vertices=3", Own = "DrawProcedural PlutoSky pass=";
     static CondensationController[] Controllers() => Object.FindObjectsOfType<CondensationController>();
     static (int, int, float, float) Hazard(PlayerControllerB p) => (p.sourcesCausingSinking, p.isMovementHindered, p.hinderedMultiplier, p.sinkingSpeedMultiplier);
     static readonly (int, int, float, float) Free = (0, 0, 1f, 0.15f), Held = (1, 1, 2f, 0.12f);
@@ -272,11 +271,11 @@ public class PlutoTests
             Assert.True(PlutoSky.RenderCount > renders);
             Pluto.Haze.profile.TryGet(out HDRISky hdri);
             hdri.exposure.value = 1; hdri.multiplier.value = 1.5f;
-            Assert.Equal(new[] { Own + "1 vertices=3", Own + "0 vertices=3" }, Pluto.Draw(hdri).Draws);
+            Assert.Equal(new[] { Pluto.Own + "1 vertices=3", Pluto.Own + "0 vertices=3" }, Pluto.Draw(hdri).Draws);
             Assert.Equal(3f, Traverse.Create(typeof(PlutoSky)).Field<MaterialPropertyBlock>("properties").Value.GetFloat("_SkyIntensity"));
-            Assert.Equal(BuiltIn, Pluto.Draw(ScriptableObject.CreateInstance<HDRISky>()).Draws[0]);
+            Assert.Equal(Pluto.BuiltIn, Pluto.Draw(ScriptableObject.CreateInstance<HDRISky>()).Draws[0]);
             Object.DestroyImmediate(Pluto.Controller);
-            Assert.Equal(BuiltIn, Pluto.Draw(hdri).Draws[0]);
+            Assert.Equal(Pluto.BuiltIn, Pluto.Draw(hdri).Draws[0]);
         }
         finally { Lobby.Close(); }
     }

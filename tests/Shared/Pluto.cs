@@ -51,6 +51,9 @@ public static class Pluto
         Engine.Frames(frames);
     }
 
+    // The first draw of the built-in HDRI sky, and the start of the plugin's own sky draws.
+    public const string BuiltIn = "DrawProcedural HDRISky pass=1 vertices=3", Own = "DrawProcedural PlutoSky pass=";
+
     // The engine's HDRI sky step for `sky`, screen pass then cubemap pass, into one command buffer.
     public static CommandBuffer Draw(HDRISky sky)
     {
