@@ -161,7 +161,7 @@ public class VenusTests
     }
 
     [Fact]
-    public void WindFadesByShelterVentsBurnGlareIsOffAndOffenseBalanceIsCopiedOncePerLevel()
+    public void WindFadesByShelterVentsBurnGlareCutsInTheShipAndOffenseBalanceIsCopiedOncePerLevel()
     {
         Land();
         try
@@ -184,6 +184,7 @@ public class VenusTests
             p.TeleportPlayer(new Vector3(0f, 0.02f, 0f));
             Engine.Frames(20, 0.05f);
             Assert.Equal(0.16f, Wind.volume, 4);
+            Assert.Equal(1f, Glare.weight);
             p.isInsideFactory = true;
             Engine.Frames(20, 0.05f);
             Assert.Equal(0f, Wind.volume);

@@ -49,7 +49,7 @@ public class VenusDetailController : MonoBehaviour
         }
 
         var player = round.localPlayerController;
-        indoor.weight = 0f;
+        indoor.weight = player.isInHangarShipRoom ? 1f : 0f;
         if (wind != null)
         {
             // Wind is loudest in the open, quieter under a roof or in the ship, and silent inside
