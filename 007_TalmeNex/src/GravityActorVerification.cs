@@ -339,13 +339,14 @@ static class GravityNestEdge
 [HarmonyPatch(typeof(EnemyAI), "Update")]
 static class GravityEnemyGround
 {
-    // Only Old Birds are snapped back to the shell, never during an active special animation.
+    // Only Old Birds are snapped back to the shell, never during an active special animation or
+    // while flying, where FlightStep holds them two units up.
     static void Postfix(EnemyAI __instance)
     {
         // Only the owner moves the body, so clients never fight over position.
         if (!PuckActors.Outside(__instance) || __instance.inSpecialAnimation || !__instance.IsOwner) return;
         // Snaps back only when more than 1 unit off the ground, leaving small drift alone.
-        if (__instance is RadMechAI && PuckSurface.Ground(__instance.transform.position, out Vector3 g) &&
+        if (__instance is RadMechAI && !Traverse.Create(__instance).Field<bool>("inFlyingMode").Value && PuckSurface.Ground(__instance.transform.position, out Vector3 g) &&
             Vector3.Distance(g, __instance.transform.position) > 1) __instance.transform.position = g;
     }
 }

@@ -19,6 +19,7 @@ public static class PuckActors
     static readonly Dictionary<NavMeshAgent, PuckEnemyMotor> motors = new();
     const string Message = "melmetec.puck.enemies.v1";
     static NetworkManager messaging;
+    static CustomMessagingManager handlers;
     static float sendAt;
     public static bool Supported(EnemyAI e) => e is MaskedPlayerEnemy || e is MouthDogAI || e is BaboonBirdAI || e is ForestGiantAI || e is FlowerSnakeEnemy || e is DoublewingAI || e is DocileLocustBeesAI || e is RedLocustBees || e is GiantKiwiAI || e is RadMechAI || RadialTransitSpecies.Matches(e);
     /// <summary>
@@ -64,9 +65,9 @@ public static class PuckActors
     {
         var nm = NetworkManager.Singleton;
         if (nm == null || nm.CustomMessagingManager == null) return;
-        // The handler is registered once per NetworkManager instance, so a new session registers
-        // again.
-        if (nm != messaging) { messaging = nm; nm.CustomMessagingManager.RegisterNamedMessageHandler(Message, Receive); }
+        // The handler is registered once per messaging manager, which each session creates anew, so
+        // a new session registers again.
+        if (nm.CustomMessagingManager != handlers) { messaging = nm; handlers = nm.CustomMessagingManager; handlers.RegisterNamedMessageHandler(Message, Receive); }
         if (!PuckWorld.Active || !nm.IsListening || Time.unscaledTime < sendAt) return;
         // Facing is sent at most ten times a second, on unscaled time so a time-scale change does
         // not stall it. Only the owner sends, and a server-owned enemy is sent straight to the

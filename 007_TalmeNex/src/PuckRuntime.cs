@@ -407,6 +407,7 @@ public sealed class PuckPlugin : BepInEx.BaseUnityPlugin
     internal static BepInEx.Logging.ManualLogSource Log;
     static HarmonyLib.Harmony patches;
     static Unity.Netcode.NetworkManager messaging;
+    static Unity.Netcode.CustomMessagingManager handlers;
     static float sendAt;
     static bool initialized, tickReported;
     const string Message = "melmetec.puck.frame.v1";
@@ -444,12 +445,13 @@ public sealed class PuckPlugin : BepInEx.BaseUnityPlugin
         // While the network manager exists but has no messaging manager yet, the whole network
         // part waits for a later tick.
         if (manager != null && manager.CustomMessagingManager == null) return;
-        // Re-registers the handler whenever the manager instance changes, removing it from the old
-        // one first so a new session never keeps a stale handler.
-        if (messaging != manager)
+        // Re-registers the handler whenever the manager or its messaging manager changes (a new
+        // session on the same manager gets a new one), removing it from the old one first so a new
+        // session never keeps a stale handler.
+        if (messaging != manager || handlers != manager?.CustomMessagingManager)
         {
-            messaging?.CustomMessagingManager?.UnregisterNamedMessageHandler(Message);
-            messaging = manager;
+            handlers?.UnregisterNamedMessageHandler(Message);
+            messaging = manager; handlers = manager?.CustomMessagingManager;
             manager?.CustomMessagingManager.RegisterNamedMessageHandler(Message, Receive);
         }
         var local = GameNetworkManager.Instance?.localPlayerController;

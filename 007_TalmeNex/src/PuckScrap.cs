@@ -63,7 +63,7 @@ public sealed class PuckScrap : MonoBehaviour
             if(item.fallTime>=1f)
             {
                 var up=PuckWorld.UpAt(item.transform.position);
-                item.transform.rotation=Quaternion.FromToRotation(Vector3.up,up)*Quaternion.Euler(item.itemProperties.restingRotation.x,item.floorYRot+item.itemProperties.floorYOffset+90,item.itemProperties.restingRotation.z);
+                item.transform.rotation=Quaternion.FromToRotation(Vector3.up,up)*Quaternion.Euler(item.itemProperties.restingRotation.x,item.floorYRot==-1?0:item.floorYRot+item.itemProperties.floorYOffset+90,item.itemProperties.restingRotation.z);
             }
             return;
         }

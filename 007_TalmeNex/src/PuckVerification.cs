@@ -37,6 +37,8 @@ namespace TalmeNex
 
         public static void Run()
         {
+            Vector3 savedCentre = PuckWorld.Centre;
+            bool savedActive = PuckWorld.Active;
             var container = new GameObject("Puck fixture loader container");
             var marker = new GameObject("TalmeNexProject_RadialSphere");
             marker.transform.SetParent(container.transform);
@@ -71,8 +73,6 @@ namespace TalmeNex
                 UnityEngine.Object.DestroyImmediate(container);
             }
 
-            Vector3 savedCentre = PuckWorld.Centre;
-            bool savedActive = PuckWorld.Active;
             Vector3 centre = new Vector3(1500f, -25f, 1500f);
             PuckWorld.Centre = centre;
             PuckWorld.Active = true;
@@ -252,14 +252,14 @@ namespace TalmeNex
                 Debug.Log("PUCK_FIXTURE_TRANSITIONS_OK ship/facility/other moons");
 
                 // Walk the authored moon from the north cap towards the main entrance.
-                PuckWorld.Centre = savedCentre;
+                PuckWorld.Centre = PuckWorld.AuthoredCentre;
                 PuckWorld.Active = true;
                 player.isInsideFactory = false;
                 player.isInHangarShipRoom = false;
                 player.fallValue = -7f;
                 // The start height of 37.525 puts the player 0.025 above a 37.5 radius at the
                 // north cap.
-                body.transform.position = savedCentre + Vector3.up * 37.525f;
+                body.transform.position = PuckWorld.AuthoredCentre + Vector3.up * 37.525f;
                 body.transform.rotation = Quaternion.identity;
                 float bestAngle = 180f;
                 for (int step = 0; step < 2000; step++) {

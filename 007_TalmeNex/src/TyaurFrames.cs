@@ -83,9 +83,9 @@ public static class TyaurSkySpin
                 if (Vector3.Distance(new Vector3(after.x, after.y, after.z), expected) > 1e-4f) throw new System.InvalidOperationException("Sky row-vector rotation wrong");
             }
         }
-        var sky = ScriptableObject.CreateInstance<UnityEngine.Rendering.HighDefinition.HDRISky>();
         Texture ringTexture = TyaurAtmosphere.RingSkyTexture;
         if (ringTexture == null) throw new System.InvalidOperationException("Actual ring cubemap missing");
+        var sky = ScriptableObject.CreateInstance<UnityEngine.Rendering.HighDefinition.HDRISky>();
         sky.hdriSky.Override(ringTexture);
         try
         {

@@ -30,6 +30,8 @@ public class PuckActorTests
         try
         {
             Sphere.Land();
+            // A second session on the same network manager, which gets a new messaging manager.
+            NetworkManager.Singleton.Shutdown(); NetworkManager.Singleton.StartHost();
             var type = ScriptableObject.CreateInstance<EnemyType>();
             type.isOutsideEnemy = true;
             type.enemyPrefab = Scenes.Object("Dog prefab", null, Vector3.up * 500f);

@@ -111,6 +111,8 @@ public class PuckTests
                 Assert.True(Vector3.Cross(item.transform.position - C, down).magnitude < .01f);
             }
             Assert.True(item.reachedFloorTarget && Vector3.Distance(item.transform.position, Sphere.Surface(down, 0.225f)) < .01f && Vector3.Dot(item.transform.up, down) > .999f && audio.OneShots == 1);
+            // floorYRot -1 (no yaw): the item keeps its landing pose, turned onto the local up only.
+            Assert.True(Quaternion.Angle(item.transform.rotation, Quaternion.FromToRotation(Vector3.up, down)) < .1f);
             foreach (var name in new[] { "GetPhysicsRegionOfDroppedObject", "GetPhysicsRegionOfDroppedObjectSynced" })
             {
                 var args = new object[] { p, Vector3.one };
@@ -221,6 +223,8 @@ public class PuckTests
         try
         {
             Sphere.Land();
+            // A second session on the same network manager, which gets a new messaging manager.
+            NetworkManager.Singleton.Shutdown(); NetworkManager.Singleton.StartHost();
             var p = Sphere.Stand(30f, Vector3.right, Vector3.forward);
             peers.Add(Scenes.Client()); peers.Add(Scenes.Client());
             peers[1].CustomMessagingManager.RegisterNamedMessageHandler(Frame, (s, r) => { r.ReadValueSafe(out ulong id); r.ReadValueSafe(out Quaternion q); r.ReadValueSafe(out float f); got.Add((id, q, f)); });
