@@ -88,7 +88,7 @@ namespace TelviTor
 
                 if (flatDmgMod != null && flatDmgMod.flatDamageReduction > 0)
                 {
-                    statsText += $"Flat DMG Reduction: {flatDmgMod.flatDamageReduction} DMG";
+                    statsText += $"Flat DMG Reduction: {flatDmgMod.flatDamageReduction} DMG\n";
                 }
 
                 if (fuelComp != null)
