@@ -186,7 +186,7 @@ public static class GravitySpecies
 {
     public static void Clear() { flights.Clear(); }
     static FieldInfo Field(Type t, string n) => AccessTools.Field(t, n) ?? throw new MissingFieldException(t.Name, n);
-    static T Get<T>(object obj, string name) => (T)Field(obj.GetType(), name).GetValue(obj);
+    internal static T Get<T>(object obj, string name) => (T)Field(obj.GetType(), name).GetValue(obj);
     static void Set(object obj, string name, object value) => Field(obj.GetType(), name).SetValue(obj, value);
     public static void Install(Harmony h)
     {
@@ -346,7 +346,7 @@ static class GravityEnemyGround
         // Only the owner moves the body, so clients never fight over position.
         if (!PuckActors.Outside(__instance) || __instance.inSpecialAnimation || !__instance.IsOwner) return;
         // Snaps back only when more than 1 unit off the ground, leaving small drift alone.
-        if (__instance is RadMechAI && !Traverse.Create(__instance).Field<bool>("inFlyingMode").Value && PuckSurface.Ground(__instance.transform.position, out Vector3 g) &&
+        if (__instance is RadMechAI && !GravitySpecies.Get<bool>(__instance, "inFlyingMode") && PuckSurface.Ground(__instance.transform.position, out Vector3 g) &&
             Vector3.Distance(g, __instance.transform.position) > 1) __instance.transform.position = g;
     }
 }

@@ -448,7 +448,7 @@ public sealed class PuckPlugin : BepInEx.BaseUnityPlugin
         // Re-registers the handler whenever the manager or its messaging manager changes (a new
         // session on the same manager gets a new one), removing it from the old one first so a new
         // session never keeps a stale handler.
-        if (messaging != manager || handlers != manager?.CustomMessagingManager)
+        if (handlers != manager?.CustomMessagingManager)
         {
             handlers?.UnregisterNamedMessageHandler(Message);
             messaging = manager; handlers = manager?.CustomMessagingManager;
